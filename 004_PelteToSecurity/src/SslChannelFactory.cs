@@ -28,11 +28,11 @@ public sealed class SslChannelFactory : ISecureChannelFactory
 
     public SslChannelFactory() : this(new CertificateStore()) { }
 
-    public SecureChannel Upgrade(Socket socket, string deviceId, bool deviceTrusted, TlsRole role)
+    public SecureChannel Upgrade(Socket socket, string deviceId, bool isDeviceTrusted, TlsRole role)
     {
         string peerDeviceId = deviceId;
         // A trusted device has to present the certificate stored for it.
-        X509Certificate2? approved = deviceTrusted
+        X509Certificate2? approved = isDeviceTrusted
             ? _certificates.GetDeviceCertificate(peerDeviceId)
                 ?? throw new AuthenticationException(
                     peerDeviceId + " is marked trusted but has no readable stored certificate")

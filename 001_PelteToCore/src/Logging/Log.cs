@@ -8,6 +8,7 @@ namespace PelteTo.Core.Logging;
 /// which is rotated once at startup when it exceeds 2 MB. Some non-ASCII typography is folded to ASCII first.</summary>
 public static class Log
 {
+    public const string Main = "Main", Tray = "Tray";
     private static readonly object WriteLock = new();
 
     private static readonly Lazy<string?> FilePath = new(() =>

@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using PelteTo.Core.Config;
 using PelteTo.Core.Devices;
 using PelteTo.Core.Logging;
+using PelteTo.Core.Protocol;
 using PelteTo.Core.Security;
 
 namespace PelteTo.Core.Network;

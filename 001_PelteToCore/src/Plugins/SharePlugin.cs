@@ -3,6 +3,7 @@ using PelteTo.Core.Devices;
 using PelteTo.Core.Logging;
 using PelteTo.Core.Protocol;
 using PelteTo.Core.Win32;
+using ActivityKind = PelteTo.Core.Logging.ActivityKind;
 
 namespace PelteTo.Core.Plugins;
 

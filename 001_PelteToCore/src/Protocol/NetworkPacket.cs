@@ -20,6 +20,7 @@ public sealed class NetworkPacket
 {
     public const string PacketTypeIdentity = "kdeconnect.identity";
     public const string PacketTypePair     = "kdeconnect.pair";
+    public const string TypeBattery = "kdeconnect.battery", TypeClipboard = "kdeconnect.clipboard", TypeClipboardConnect = "kdeconnect.clipboard.connect", TypeFindMyPhone = "kdeconnect.findmyphone.request", TypeNotification = "kdeconnect.notification", TypePing = "kdeconnect.ping", TypeShareRequest = "kdeconnect.share.request";
 
     // Relaxed escaping keeps non-ASCII text and characters such as '+' or '<'
     // as they are on the wire instead of \uXXXX escapes.

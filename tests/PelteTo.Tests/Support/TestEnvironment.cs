@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+using PelteTo.Core.Config;
+
+// The PC side binds UDP 1716, so only one test may run a device manager at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PelteTo.Tests.Support;
+
+internal static class TestEnvironment
+{
+    /// <summary>A fresh settings folder and home for the whole run; announcements go to loopback, never broadcast.</summary>
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "pelteto-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("PELTETO_CONFIG_DIR", Path.Combine(root, "config"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(root, "home"));
+        AppConfig.DiscoveryAddress = "127.0.0.1";
+    }
+
+    public static void Until(Func<bool> condition, string what, int timeoutMs = 10_000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
+            Thread.Sleep(20);
+        }
+    }
+}
