@@ -16,6 +16,7 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("PELTETO_CONFIG_DIR", Path.Combine(root, "config"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(root, "home"));
         AppConfig.DiscoveryAddress = "127.0.0.1";
+        TestClipboard.Register();
     }
 
     public static void Until(Func<bool> condition, string what, int timeoutMs = 10_000)

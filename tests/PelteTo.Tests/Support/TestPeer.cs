@@ -68,7 +68,7 @@ internal sealed class TestPeer
         SecureChannel channel = Tls.Upgrade(socket, pcId, isDeviceTrusted: Certificates.IsCertificateStored(pcId), role);
         channel.Stream.Write(Identity().SerializeToUtf8());
         NetworkPacket ours = NetworkPacket.TryUnserialize(LineIo.ReadSingleLine(socket, channel.Stream))!;
-        return new PeerLink(channel, ours);
+        return new PeerLink(channel, ours, Tls);
     }
 }
 
@@ -77,11 +77,13 @@ internal sealed class PeerLink : IDisposable
 {
     private readonly BlockingCollection<NetworkPacket> _received = new();
     private readonly object _sendLock = new();
+    private readonly SslChannelFactory _tls;
 
-    public PeerLink(SecureChannel channel, NetworkPacket ourIdentity)
+    public PeerLink(SecureChannel channel, NetworkPacket ourIdentity, SslChannelFactory tls)
     {
         Channel = channel;
         OurIdentity = ourIdentity;
+        _tls = tls;
         new Thread(Read) { IsBackground = true, Name = "test-peer-read" }.Start();
     }
 
@@ -118,6 +120,34 @@ internal sealed class PeerLink : IDisposable
         var packet = new NetworkPacket(type);
         fill?.Invoke(packet);
         Send(packet);
+    }
+
+    /// <summary>Sends the packet with its payload offered on a port of the device, served over TLS as a device does.</summary>
+    public void SendWithPayload(NetworkPacket packet, byte[] data)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        packet.Payload = new Payload(data);
+        packet.PayloadTransferInfo = new System.Text.Json.Nodes.JsonObject { ["port"] = ((IPEndPoint)listener.LocalEndpoint).Port };
+        Task.Run(() =>
+        {
+            using (listener.Server)
+            using (Socket socket = listener.AcceptSocket())
+            using (SecureChannel channel = _tls.Upgrade(socket, AppConfig.DeviceId, isDeviceTrusted: true, TlsRole.Server))
+                channel.Stream.Write(data);
+        });
+        Send(packet);
+    }
+
+    /// <summary>Fetches the payload the PC offers with this packet, as the TLS client.</summary>
+    public byte[] FetchPayload(NetworkPacket packet)
+    {
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket.Connect(IPAddress.Loopback, packet.PayloadTransferInfo["port"]!.GetValue<int>());
+        using SecureChannel channel = _tls.Upgrade(socket, AppConfig.DeviceId, isDeviceTrusted: true, TlsRole.Client);
+        var data = new byte[packet.PayloadSize];
+        channel.Stream.ReadExactly(data);
+        return data;
     }
 
     /// <summary>The next packet of that type; others that come first are skipped.</summary>
