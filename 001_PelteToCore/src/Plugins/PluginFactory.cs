@@ -16,6 +16,7 @@ public sealed class PluginFactory : IPluginFactory
         new("notifications", [NetworkPacket.TypeNotification], [], (d, m) => new NotificationsPlugin(d, m)),
         new("clipboard", [NetworkPacket.TypeClipboard, NetworkPacket.TypeClipboardConnect], [NetworkPacket.TypeClipboard],
             (d, m) => new ClipboardPlugin(d, m)),
+        new("sftp", [SftpPlugin.TypeSftp], [SftpPlugin.TypeSftpRequest], (d, m) => new SftpPlugin(d, m)),
         new("share", [NetworkPacket.TypeShareRequest], [NetworkPacket.TypeShareRequest], (d, m) => new SharePlugin(d, m)),
         new("battery", [NetworkPacket.TypeBattery], [NetworkPacket.TypeBattery], (d, m) => new BatteryPlugin(d, m)),
         new("findmyphone", [NetworkPacket.TypeFindMyPhone], [NetworkPacket.TypeFindMyPhone], (d, m) => new FindMyPhonePlugin(d, m)),

@@ -33,7 +33,7 @@ internal sealed class TestPeer
         identity.Set("deviceName", Name);
         identity.Set("deviceType", "phone");
         identity.Set("protocolVersion", 8);
-        identity.Set("incomingCapabilities", new[] { "kdeconnect.ping", "kdeconnect.mousepad.request" });
+        identity.Set("incomingCapabilities", new[] { "kdeconnect.ping", "kdeconnect.mousepad.request", "kdeconnect.sftp.request" });
         identity.Set("outgoingCapabilities", new[] { "kdeconnect.ping" });
         if (tcpPort > 0) identity.Set("tcpPort", tcpPort);
         return identity;
