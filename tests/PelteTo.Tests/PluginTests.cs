@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using PelteTo.Core.Config;
 using PelteTo.Core.Devices;
 using PelteTo.Core.Plugins;
@@ -136,7 +137,7 @@ public class PluginTests
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             var files = new[] { ("a.bin", 200_000), ("b.txt", 10) }
-                .Select(f => { string path = Path.Combine(dir, f.Item1); File.WriteAllBytes(path, Random.Shared.GetItems<byte>(new byte[256], f.Item2)); return path; })
+                .Select(f => { string path = Path.Combine(dir, f.Item1); File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(f.Item2)); return path; })
                 .ToList();
 
             device.Plugins.OfType<SharePlugin>().Single().SendFiles(files);

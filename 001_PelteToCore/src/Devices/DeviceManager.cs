@@ -25,6 +25,7 @@ public sealed class DeviceManager
     private readonly IRelayAuthProvider _relayAuth;
     private readonly object _lifecycle = new();
     private LanLinkProvider? _provider;
+    private RelayClient? _relay;
 
     public DeviceManager(ISecureChannelFactory channels, ICertificateStore certificates, IPairingService pairingService,
                          IPluginFactory pluginFactory, IRelayAuthProvider relayAuth)
@@ -43,7 +44,7 @@ public sealed class DeviceManager
     public IPairingService PairingService { get; }
     public IPluginFactory PluginFactory { get; }
 
-    /// <summary>Lists the paired devices from settings, then starts discovery and listening.</summary>
+    /// <summary>Lists the paired devices from settings, then starts discovery, listening and the relay client.</summary>
     public void Start()
     {
         lock (_lifecycle)
@@ -57,6 +58,7 @@ public sealed class DeviceManager
             Listener?.OnDeviceListChanged();
             _provider = new LanLinkProvider(this, _channels, Certificates);
             _provider.Start();
+            StartRelay(_provider);
         }
     }
 
@@ -68,6 +70,8 @@ public sealed class DeviceManager
         {
             provider = _provider;
             _provider = null;
+            _relay?.Stop();
+            _relay = null;
         }
         if (provider == null) return;
         provider.Stop();
@@ -79,6 +83,25 @@ public sealed class DeviceManager
 
     /// <summary>Announces us again, so devices on the LAN connect; links that died quietly are dropped first.</summary>
     public void Refresh() => _provider?.Refresh();
+
+    /// <summary>Takes up a changed relay setting. A stopped client may leave its loop running, so a new one replaces it.</summary>
+    public void RestartRelay()
+    {
+        lock (_lifecycle)
+        {
+            if (_provider != null) StartRelay(_provider);
+        }
+    }
+
+    private void StartRelay(LanLinkProvider provider)
+    {
+        _relay?.Stop();
+        _relay = new RelayClient(this, provider, _relayAuth);
+        _relay.Start();
+    }
+
+    /// <summary>Whether we are registered with the internet relay.</summary>
+    public bool IsRelayOnline => _relay?.IsOnline ?? false;
 
     /// <summary>Whether the device's current link came through the internet relay.</summary>
     public bool IsRelayed(string deviceId) => _provider?.IsRelayed(deviceId) ?? false;

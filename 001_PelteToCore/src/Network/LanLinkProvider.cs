@@ -116,10 +116,7 @@ public sealed class LanLinkProvider
             using (var plain = new NetworkStream(socket, ownsSocket: false))
                 plain.Write(OwnIdentity().SerializeToUtf8());
             // Only the id is known before TLS; the device's identity arrives inside it.
-            var expected = new NetworkPacket(NetworkPacket.PacketTypeIdentity);
-            expected.Set("deviceId", targetDeviceId);
-            expected.Set("protocolVersion", ProtocolVersion);
-            Secure(socket, expected, TlsRole.Server, relayed: true);
+            Secure(socket, targetDeviceId, null, TlsRole.Server, relayed: true);
         }
         catch (Exception e)
         {
@@ -214,7 +211,7 @@ public sealed class LanLinkProvider
             socket.NoDelay = true;
             using (var plain = new NetworkStream(socket, ownsSocket: false))
                 plain.Write(OwnIdentity().SerializeToUtf8());
-            Secure(socket, identity, TlsRole.Server, relayed: false);
+            Secure(socket, identity.GetString("deviceId"), identity, TlsRole.Server, relayed: false);
         }
         catch (Exception e)
         {
@@ -245,7 +242,7 @@ public sealed class LanLinkProvider
             using (var plain = new NetworkStream(socket, ownsSocket: false))
                 identity = NetworkPacket.TryUnserialize(LineIo.ReadSingleLine(socket, plain));
             if (OtherDeviceId(identity) == null) throw new IOException("the first line is not another device's identity");
-            Secure(socket, identity!, TlsRole.Client, relayed);
+            Secure(socket, identity!.GetString("deviceId"), identity, TlsRole.Client, relayed);
         }
         catch (Exception e)
         {
@@ -255,14 +252,14 @@ public sealed class LanLinkProvider
     }
 
     /// <summary>TLS, pinned to the stored certificate when the device is paired; protocol 8 then repeats the identities
-    /// inside TLS, and only that copy is believed. Over the relay only paired devices are taken.</summary>
-    private void Secure(Socket socket, NetworkPacket identity, TlsRole role, bool relayed)
+    /// inside TLS, and only that copy is believed; so does a device we know only by id. Over the relay only paired
+    /// devices are taken.</summary>
+    private void Secure(Socket socket, string id, NetworkPacket? identity, TlsRole role, bool relayed)
     {
-        string id = identity.GetString("deviceId");
         SecureChannel channel = _channels.Upgrade(socket, id, isDeviceTrusted: relayed || _certificates.IsCertificateStored(id), role);
         try
         {
-            if (identity.GetInt("protocolVersion", 7) >= 8)
+            if (identity == null || identity.GetInt("protocolVersion", 7) >= 8)
             {
                 channel.Stream.Write(OwnIdentity().SerializeToUtf8());
                 channel.Stream.Flush();

@@ -46,10 +46,14 @@ internal sealed class TestPeer
         listener.Start();
         using (var udp = new UdpClient())
             udp.Send(Identity(((IPEndPoint)listener.LocalEndpoint).Port).SerializeToUtf8(), new IPEndPoint(IPAddress.Parse("127.0.0.2"), 1716));
-        Socket socket = listener.AcceptSocketAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        return Accept(listener.AcceptSocketAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult());
+    }
+
+    /// <summary>The PC opened this connection (or relay pipe): its identity comes first, and it is the TLS server.</summary>
+    public PeerLink Accept(Socket socket)
+    {
         NetworkPacket? plain = NetworkPacket.TryUnserialize(LineIo.ReadSingleLine(socket, new NetworkStream(socket, false)));
         Assert.Equal(NetworkPacket.PacketTypeIdentity, plain?.Type);
-        // The PC opened the connection, so it is the TLS server.
         return Secure(socket, TlsRole.Client);
     }
 
@@ -58,6 +62,12 @@ internal sealed class TestPeer
     {
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         socket.Connect(IPAddress.Loopback, port);
+        return Connected(socket);
+    }
+
+    /// <summary>This side opened the connection (or relay pipe): it sends its identity and is the TLS server.</summary>
+    public PeerLink Connected(Socket socket)
+    {
         socket.Send(Identity().SerializeToUtf8());
         return Secure(socket, TlsRole.Server);
     }
@@ -122,28 +132,45 @@ internal sealed class PeerLink : IDisposable
         Send(packet);
     }
 
-    /// <summary>Sends the packet with its payload offered on a port of the device, served over TLS as a device does.</summary>
-    public void SendWithPayload(NetworkPacket packet, byte[] data)
+    /// <summary>Sends the packet with its payload served over TLS as a device does: from a port of its own, or
+    /// through a relay channel.</summary>
+    public void SendWithPayload(NetworkPacket packet, byte[] data, bool viaRelay = false)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
         packet.Payload = new Payload(data);
-        packet.PayloadTransferInfo = new System.Text.Json.Nodes.JsonObject { ["port"] = ((IPEndPoint)listener.LocalEndpoint).Port };
+        Func<Socket> open;
+        if (viaRelay)
+        {
+            string token = Guid.NewGuid().ToString("N");
+            packet.PayloadTransferInfo = new System.Text.Json.Nodes.JsonObject { ["relayChannel"] = token };
+            open = () => TestRelay.Channel(token);
+        }
+        else
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            packet.PayloadTransferInfo = new System.Text.Json.Nodes.JsonObject { ["port"] = ((IPEndPoint)listener.LocalEndpoint).Port };
+            open = () => { using (listener.Server) return listener.AcceptSocket(); };
+        }
         Task.Run(() =>
         {
-            using (listener.Server)
-            using (Socket socket = listener.AcceptSocket())
-            using (SecureChannel channel = _tls.Upgrade(socket, AppConfig.DeviceId, isDeviceTrusted: true, TlsRole.Server))
-                channel.Stream.Write(data);
+            using Socket socket = open();
+            using SecureChannel channel = _tls.Upgrade(socket, AppConfig.DeviceId, isDeviceTrusted: true, TlsRole.Server);
+            channel.Stream.Write(data);
         });
         Send(packet);
     }
 
-    /// <summary>Fetches the payload the PC offers with this packet, as the TLS client.</summary>
+    /// <summary>Fetches the payload the PC offers with this packet, from its port or its relay channel, as the TLS client.</summary>
     public byte[] FetchPayload(NetworkPacket packet)
     {
-        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        socket.Connect(IPAddress.Loopback, packet.PayloadTransferInfo["port"]!.GetValue<int>());
+        Socket socket;
+        if (packet.PayloadTransferInfo["relayChannel"]?.GetValue<string>() is { } token)
+            socket = TestRelay.Channel(token);
+        else
+        {
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.Connect(IPAddress.Loopback, packet.PayloadTransferInfo["port"]!.GetValue<int>());
+        }
         using SecureChannel channel = _tls.Upgrade(socket, AppConfig.DeviceId, isDeviceTrusted: true, TlsRole.Client);
         var data = new byte[packet.PayloadSize];
         channel.Stream.ReadExactly(data);

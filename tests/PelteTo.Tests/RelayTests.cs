@@ -1,0 +1,188 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using PelteTo.Core.Config;
+using PelteTo.Core.Devices;
+using PelteTo.Core.Plugins;
+using PelteTo.Core.Protocol;
+using PelteTo.Core.Win32;
+using PelteTo.Stubs.Relay;
+using PelteTo.Tests.Support;
+
+namespace PelteTo.Tests;
+
+/// <summary>The relay stand-in runs on loopback; the test device is paired over the LAN first, then leaves it.</summary>
+public sealed class RelayTests : IDisposable
+{
+    private readonly RelayServer _relay = new(IPAddress.Loopback, 0);
+
+    public RelayTests()
+    {
+        AppConfig.RelayHost = "127.0.0.1:" + _relay.Port;
+        AppConfig.RelayEnabled = true;
+    }
+
+    public void Dispose()
+    {
+        AppConfig.RelayEnabled = false;
+        AppConfig.RelayHost = "";
+        _relay.Dispose();
+    }
+
+    private static Pc Online()
+    {
+        var pc = new Pc();
+        TestEnvironment.Until(() => pc.Manager.IsRelayOnline, "registration with the relay");
+        return pc;
+    }
+
+    /// <summary>Pairs over the LAN, then drops that link; returns our record of the device and our certificate.</summary>
+    private static Device PairedOffLan(Pc pc, TestPeer peer)
+    {
+        var (device, link) = pc.Pair(peer);
+        link.Dispose();
+        TestEnvironment.Until(() => !device.IsReachable, "the LAN link to drop");
+        return device;
+    }
+
+    private static string PcId => AppConfig.DeviceId;
+
+    /// <summary>The device dials us through the relay with the right proof.</summary>
+    private static PeerLink DialIn(Pc pc, TestPeer peer, Device device)
+    {
+        Socket pipe = TestRelay.Command("dial", ("deviceId", PcId), ("from", peer.Id),
+            ("auth", TestRelay.PairAuth(peer, pc.Manager.Certificates.OwnCertificate)));
+        Assert.Equal("ok", TestRelay.Read(pipe)["cmd"]?.GetValue<string>());
+        PeerLink link = peer.Connected(pipe);
+        TestEnvironment.Until(() => device.IsReachable && device.Plugins.Count > 0, "the relayed link");
+        return link;
+    }
+
+    [Fact]
+    public void WeRegisterAndDialAPairedDeviceWhoseIdSortsAbove()
+    {
+        using Pc pc = Online();
+        var peer = new TestPeer(id: "zz" + Guid.NewGuid().ToString("N"));
+        Device device = PairedOffLan(pc, peer);
+        using Socket control = TestRelay.Command("register", ("deviceId", peer.Id));
+        Assert.Equal("registered", TestRelay.Read(control)["cmd"]?.GetValue<string>());
+
+        JsonObject incoming = TestRelay.Read(control, 40_000);
+        Assert.Equal("incoming", incoming["cmd"]?.GetValue<string>());
+        Assert.Equal(PcId, incoming["from"]?.GetValue<string>());
+        Assert.Equal(TestRelay.PairAuth(peer, pc.Manager.Certificates.OwnCertificate), incoming["auth"]?.GetValue<string>());
+        Socket pipe = TestRelay.Command("accept", ("token", incoming["token"]!.GetValue<string>()));
+        Assert.Equal("ok", TestRelay.Read(pipe)["cmd"]?.GetValue<string>());
+        using PeerLink link = peer.Accept(pipe);
+
+        TestEnvironment.Until(() => device.IsReachable && device.Plugins.Count > 0, "the relayed link");
+        Assert.True(pc.Manager.IsRelayed(peer.Id));
+        device.Plugins.OfType<PingPlugin>().Single().SendPing();
+        link.Expect(NetworkPacket.TypePing);
+    }
+
+    [Fact]
+    public void AnIncomingDialIsTakenOnlyWithTheRightPairingProof()
+    {
+        using Pc pc = Online();
+        var peer = new TestPeer();
+        Device device = PairedOffLan(pc, peer);
+
+        using Socket forged = TestRelay.Command("dial", ("deviceId", PcId), ("from", peer.Id), ("auth", new string('0', 64)));
+        Assert.ThrowsAny<IOException>(() => TestRelay.Read(forged, 2000));
+        Assert.False(device.IsReachable);
+
+        using PeerLink link = DialIn(pc, peer, device);
+        Assert.True(pc.Manager.IsRelayed(peer.Id));
+        link.Send(NetworkPacket.TypePing, p => p.Set("message", "over the relay"));
+        TestEnvironment.Until(() => pc.Listener.Notifications.Any(n => n.Text == "over the relay"), "the ping");
+    }
+
+    [Fact]
+    public void FilesTravelThroughRelayChannelsBothWays()
+    {
+        using Pc pc = Online();
+        var peer = new TestPeer("Pixel");
+        Device device = PairedOffLan(pc, peer);
+        using PeerLink link = DialIn(pc, peer, device);
+
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out.bin");
+        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(150_000));
+        device.Plugins.OfType<SharePlugin>().Single().SendFiles([path]);
+        NetworkPacket offered = link.Expect(NetworkPacket.TypeShareRequest);
+        Assert.False(offered.PayloadTransferInfo.ContainsKey("port"));
+        Assert.Equal(File.ReadAllBytes(path), link.FetchPayload(offered));
+
+        string name = Guid.NewGuid().ToString("N") + ".bin";
+        byte[] data = RandomNumberGenerator.GetBytes(120_000);
+        var share = new NetworkPacket(NetworkPacket.TypeShareRequest);
+        share.Set("filename", name);
+        link.SendWithPayload(share, data, viaRelay: true);
+        TestEnvironment.Until(() => pc.Listener.Notifications.Contains(("Pixel", "File received", name)), "the file");
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(NativeShell.DownloadsDirectory(), name)));
+    }
+
+    [Fact]
+    public void RelayPolicyDropsClipboardNotificationsAndInputUnlessAllowed()
+    {
+        using Pc pc = Online();
+        var lanPeer = new TestPeer();
+        var (lanDevice, lanLink) = pc.Pair(lanPeer);
+        var peer = new TestPeer("Pixel");
+        Device device = PairedOffLan(pc, peer);
+        using PeerLink link = DialIn(pc, peer, device);
+        var mousepad = new NetworkPacket("kdeconnect.mousepad.request");
+        // A ping is never filtered, so once it is seen, everything sent before it has been handled.
+        void Barrier(string id)
+        {
+            link.Send(NetworkPacket.TypePing, p => p.Set("message", id));
+            TestEnvironment.Until(() => pc.Listener.Notifications.Any(n => n.Text == id), "the barrier ping");
+        }
+        using (lanLink)
+        {
+            try
+            {
+                link.Send(NetworkPacket.TypeNotification, p => p.Set("title", "Blocked"));
+                link.Send(NetworkPacket.TypeClipboard, p => p.Set("content", "blocked clip"));
+                Barrier("first");
+                Assert.DoesNotContain(pc.Listener.Notifications, n => n.Title == "Blocked");
+                Assert.NotEqual("blocked clip", TestClipboard.Instance.GetText());
+                Assert.False(device.SendPacket(mousepad));
+                Assert.True(lanDevice.SendPacket(mousepad));
+                lanLink.Expect(mousepad.Type);
+
+                AppConfig.RelayAllowNotifications = true;
+                AppConfig.RelayAllowClipboard = true;
+                AppConfig.RelayAllowRemoteInput = true;
+                link.Send(NetworkPacket.TypeNotification, p => p.Set("title", "Allowed"));
+                link.Send(NetworkPacket.TypeClipboard, p => p.Set("content", "allowed clip"));
+                Barrier("second");
+                Assert.Contains(pc.Listener.Notifications, n => n.Title == "Allowed");
+                Assert.Equal("allowed clip", TestClipboard.Instance.GetText());
+                Assert.True(device.SendPacket(mousepad));
+                link.Expect(mousepad.Type);
+            }
+            finally
+            {
+                AppConfig.RelayAllowNotifications = false;
+                AppConfig.RelayAllowClipboard = false;
+                AppConfig.RelayAllowRemoteInput = false;
+            }
+        }
+    }
+
+    [Fact]
+    public void TurningTheRelayOffLeavesIt()
+    {
+        using Pc pc = Online();
+        AppConfig.RelayEnabled = false;
+        pc.Manager.RestartRelay();
+        Assert.False(pc.Manager.IsRelayOnline);
+        TestEnvironment.Until(() =>
+        {
+            using Socket dial = TestRelay.Command("dial", ("deviceId", PcId), ("from", "someone"), ("auth", "x"));
+            return TestRelay.Read(dial)["reason"]?.GetValue<string>() == "offline";
+        }, "the relay to forget us");
+    }
+}
