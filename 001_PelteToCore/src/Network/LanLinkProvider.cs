@@ -109,21 +109,9 @@ public sealed class LanLinkProvider
     }
 
     /// <summary>A relay pipe we dialled to a paired device: we act as the side that connected.</summary>
-    public void RelayDial(Socket socket, string targetDeviceId)
-    {
-        try
-        {
-            using (var plain = new NetworkStream(socket, ownsSocket: false))
-                plain.Write(OwnIdentity().SerializeToUtf8());
-            // Only the id is known before TLS; the device's identity arrives inside it.
-            Secure(socket, targetDeviceId, null, TlsRole.Server, relayed: true);
-        }
-        catch (Exception e)
-        {
-            Log.W("LanLinkProvider", $"Relayed link to {targetDeviceId} failed: {e.Message}");
-            socket.Dispose();
-        }
-    }
+    public void RelayDial(Socket socket, string targetDeviceId) =>
+        // Only the id is known before TLS; the device's identity arrives inside it.
+        Opened(socket, targetDeviceId, null, relayed: true);
 
     /// <summary>A relay pipe a device dialled to us: we act as the side that accepted.</summary>
     public void RelayAccept(Socket socket) => Accepted(socket, relayed: true);
@@ -201,7 +189,7 @@ public sealed class LanLinkProvider
         }
     }
 
-    /// <summary>We connect to a device that announced itself, send our identity and take the TLS server role.</summary>
+    /// <summary>We connect to a device that announced itself.</summary>
     private void Connect(IPAddress address, int port, NetworkPacket identity)
     {
         var socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -209,13 +197,28 @@ public sealed class LanLinkProvider
         {
             socket.ConnectAsync(new IPEndPoint(address, port)).WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
             socket.NoDelay = true;
-            using (var plain = new NetworkStream(socket, ownsSocket: false))
-                plain.Write(OwnIdentity().SerializeToUtf8());
-            Secure(socket, identity.GetString("deviceId"), identity, TlsRole.Server, relayed: false);
         }
         catch (Exception e)
         {
             Log.W("LanLinkProvider", $"Connecting to {address}:{port} failed: {e.Message}");
+            socket.Dispose();
+            return;
+        }
+        Opened(socket, identity.GetString("deviceId"), identity, relayed: false);
+    }
+
+    /// <summary>This side opened the connection (or relay pipe): it sends its identity and takes the TLS server role.</summary>
+    private void Opened(Socket socket, string id, NetworkPacket? identity, bool relayed)
+    {
+        try
+        {
+            using (var plain = new NetworkStream(socket, ownsSocket: false))
+                plain.Write(OwnIdentity().SerializeToUtf8());
+            Secure(socket, id, identity, TlsRole.Server, relayed);
+        }
+        catch (Exception e)
+        {
+            Log.W("LanLinkProvider", $"Linking with {id} failed: {e.Message}");
             socket.Dispose();
         }
     }
