@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 using PelteTo.Core.Config;
+using PelteTo.Core.Plugins;
+using PelteTo.Media.Plugins;
+using PelteTo.Media.Webcam;
 
 // The PC side binds UDP 1716, so only one test may run a device manager at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +20,12 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Path.Combine(root, "home"));
         AppConfig.DiscoveryAddress = "127.0.0.1";
         TestClipboard.Register();
+        // The media plugins, registered as App.OnStartup registers them.
+        PluginFactory.RegisterExtra(new PluginDescriptor("remotedesktopclient", [],
+            ["kdeconnect.remotedisplay", "kdeconnect.remotedisplay.input", "kdeconnect.mousepad.request"],
+            (d, m) => new RemoteDesktopClientPlugin(d, m)));
+        PluginFactory.RegisterExtra(new PluginDescriptor("webcam", [WebcamPlugin.PacketType], [WebcamPlugin.PacketType],
+            (d, m) => new WebcamPlugin(d, m)));
     }
 
     public static void Until(Func<bool> condition, string what, int timeoutMs = 10_000)
