@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using PelteTo.Core.Devices;
 using PelteTo.Core.Protocol;
 using PelteTo.Media.Plugins;
 using PelteTo.Media.Transport;
@@ -21,17 +20,6 @@ public class MediaTests
         return socket;
     }
 
-    /// <summary>Starts viewing the device through its plugin, as the control center does; returns the request it sent.</summary>
-    private static (RemoteDesktopClientPlugin Plugin, TestViewer Viewer, NetworkPacket Ask) View(Device device, PeerLink link, string codec)
-    {
-        var viewer = new TestViewer();
-        RemoteDesktopClientPlugin.ViewerFactory = _ => viewer;
-        var plugin = device.Plugins.OfType<RemoteDesktopClientPlugin>().Single();
-        plugin.CodecPref = codec;
-        plugin.Start();
-        return (plugin, viewer, link.Expect(RemoteDisplay));
-    }
-
     private static void UntilFrames(System.Collections.Concurrent.ConcurrentQueue<(int Width, int Height)> frames, int count, string what)
     {
         TestEnvironment.Until(() => frames.Count >= count, what);
@@ -47,7 +35,7 @@ public class MediaTests
         var (device, link) = pc.Pair(new TestPeer());
         using (link)
         {
-            var (plugin, viewer, ask) = View(device, link, codec);
+            var (plugin, viewer, ask) = TestViewer.View(device, link, codec);
             Assert.True(ask.GetBoolean("ready"));
             Assert.Equal(codec, ask.GetString("codec"));
             // No screen can be asked here, so the 1280x720 floor applies.
@@ -71,7 +59,7 @@ public class MediaTests
         var (device, link) = pc.Pair(new TestPeer());
         using (link)
         {
-            var (plugin, viewer, ask) = View(device, link, "h264");
+            var (plugin, viewer, ask) = TestViewer.View(device, link, "h264");
             using var path = new LossyUdpPath(ask.GetInt("port"));
             using var streamer = new UdpDisplayStreamer("127.0.0.1", path.Port);
             var frames = TestVideo.Frames("h264");
@@ -101,7 +89,7 @@ public class MediaTests
         var (device, link) = pc.Pair(new TestPeer());
         using (link)
         {
-            var (plugin, viewer, ask) = View(device, link, "h264");
+            var (plugin, viewer, ask) = TestViewer.View(device, link, "h264");
             int port = ask.GetInt("port");
             var noise = new byte[4096];
             Random.Shared.NextBytes(noise);

@@ -173,6 +173,29 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
+    public void OverTheRelay_KeysPassOnlyWhileADisplaySessionWithTheDeviceRuns()
+    {
+        using Pc pc = Online();
+        var peer = new TestPeer("Pixel");
+        Device device = PairedOffLan(pc, peer);
+        using PeerLink link = DialIn(pc, peer, device);
+        var keys = new System.Collections.Concurrent.BlockingCollection<NetworkPacket>();
+        MousepadPlugin.DesktopRoutes[device.Id] = keys.Add;
+        try
+        {
+            link.Send(MousepadPlugin.TypeRequest, p => p.Set("key", "x"));
+            Assert.False(keys.TryTake(out _, 1000));
+
+            var (viewing, _, _) = TestViewer.View(device, link);
+            link.Send(MousepadPlugin.TypeRequest, p => p.Set("key", "y"));
+            Assert.True(keys.TryTake(out NetworkPacket? key, 5000));
+            Assert.Equal("y", key.GetString("key"));
+            viewing.Stop();
+        }
+        finally { MousepadPlugin.DesktopRoutes.TryRemove(device.Id, out _); }
+    }
+
+    [Fact]
     public void TurningTheRelayOffLeavesIt()
     {
         using Pc pc = Online();

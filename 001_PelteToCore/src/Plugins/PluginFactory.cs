@@ -18,6 +18,7 @@ public sealed class PluginFactory : IPluginFactory
             (d, m) => new ClipboardPlugin(d, m)),
         new("sftp", [SftpPlugin.TypeSftp], [SftpPlugin.TypeSftpRequest], (d, m) => new SftpPlugin(d, m)),
         new("share", [NetworkPacket.TypeShareRequest], [NetworkPacket.TypeShareRequest], (d, m) => new SharePlugin(d, m)),
+        new("mousepad", [MousepadPlugin.TypeRequest], [], (d, m) => new MousepadPlugin(d, m)),
         new("battery", [NetworkPacket.TypeBattery], [NetworkPacket.TypeBattery], (d, m) => new BatteryPlugin(d, m)),
         new("findmyphone", [NetworkPacket.TypeFindMyPhone], [NetworkPacket.TypeFindMyPhone], (d, m) => new FindMyPhonePlugin(d, m)),
         new("ping", [NetworkPacket.TypePing], [NetworkPacket.TypePing], (d, m) => new PingPlugin(d, m)),

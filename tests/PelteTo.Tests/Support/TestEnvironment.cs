@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using PelteTo.Core.Config;
 using PelteTo.Core.Plugins;
+using PelteTo.Media.Audio;
+using PelteTo.Media.Host;
 using PelteTo.Media.Plugins;
 using PelteTo.Media.Webcam;
 
@@ -21,11 +23,17 @@ internal static class TestEnvironment
         AppConfig.DiscoveryAddress = "127.0.0.1";
         TestClipboard.Register();
         // The media plugins, registered as App.OnStartup registers them.
+        PluginFactory.RegisterExtra(new PluginDescriptor("remotedisplay",
+            [RemoteDisplayPlugin.TypeDisplay, RemoteDisplayPlugin.TypeInput], [RemoteDisplayPlugin.TypeRequest],
+            (d, m) => new RemoteDisplayPlugin(d, m)));
         PluginFactory.RegisterExtra(new PluginDescriptor("remotedesktopclient", [],
             ["kdeconnect.remotedisplay", "kdeconnect.remotedisplay.input", "kdeconnect.mousepad.request"],
             (d, m) => new RemoteDesktopClientPlugin(d, m)));
         PluginFactory.RegisterExtra(new PluginDescriptor("webcam", [WebcamPlugin.PacketType], [WebcamPlugin.PacketType],
             (d, m) => new WebcamPlugin(d, m)));
+        PluginFactory.RegisterExtra(new PluginDescriptor("audiosharing",
+            [AudioSharingPlugin.TypeAudio, AudioSharingPlugin.TypeRequest], [AudioSharingPlugin.TypeAudio, AudioSharingPlugin.TypeRequest],
+            (d, m) => new AudioSharingPlugin(d, m)));
     }
 
     public static void Until(Func<bool> condition, string what, int timeoutMs = 10_000)

@@ -2,7 +2,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using PelteTo.Core.Devices;
+using PelteTo.Core.Protocol;
 using PelteTo.Media.Encode;
+using PelteTo.Media.Plugins;
 using PelteTo.Media.Viewer;
 using PelteTo.Media.Webcam;
 
@@ -83,7 +86,19 @@ internal sealed class LossyUdpPath : IDisposable
 /// <summary>Stands in for the viewer window only.</summary>
 internal sealed class TestViewer : IRemoteDesktopViewer
 {
+    /// <summary>Starts viewing the device through its plugin, as the control center does; returns the request it sent.</summary>
+    public static (RemoteDesktopClientPlugin Plugin, TestViewer Viewer, NetworkPacket Ask) View(Device device, PeerLink link, string codec = "h264")
+    {
+        var viewer = new TestViewer();
+        RemoteDesktopClientPlugin.ViewerFactory = _ => viewer;
+        var plugin = device.Plugins.OfType<RemoteDesktopClientPlugin>().Single();
+        plugin.CodecPref = codec;
+        plugin.Start();
+        return (plugin, viewer, link.Expect("kdeconnect.remotedisplay"));
+    }
+
     public ConcurrentQueue<(int Width, int Height)> Frames { get; } = new();
+    public ConcurrentQueue<(byte[] Png, int HotX, int HotY, bool Visible)> Cursors { get; } = new();
     public volatile bool Closed;
 
     public void Open(int width, int height) { }
@@ -94,7 +109,7 @@ internal sealed class TestViewer : IRemoteDesktopViewer
         Frames.Enqueue((width, height));
     }
     public void ShowStatus(string text) { }
-    public void SetRemoteCursor(byte[] png, int hotX, int hotY, bool visible) { }
+    public void SetRemoteCursor(byte[] png, int hotX, int hotY, bool visible) => Cursors.Enqueue((png, hotX, hotY, visible));
     public void Close() => Closed = true;
 }
 
