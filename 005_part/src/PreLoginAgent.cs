@@ -114,7 +114,7 @@ internal static class PreLoginAgent
             if (AppConfig.RelayEnabled)
             {
                 DirectVideoListener.Start();
-                _ = UpnpPortMapper.MaintainMapping(1764, "PelteTo direct video");
+                UpnpPortMapper.MaintainMapping(1764, "PelteTo direct video");
             }
             manager.Start();
             PreLoginConfiguration.RecordNetworkReady(Process.GetCurrentProcess().SessionId);
