@@ -70,6 +70,9 @@ public static class AppConfig
 
     public static bool AutoUpdate { get => GetBool("autoUpdate", false); set => SetBool("autoUpdate", value); }
 
+    /// <summary>The update feed's address; empty means no feed, so this build counts as current.</summary>
+    public static string UpdateUrl { get => GetString("updateUrl", ""); set => SetString("updateUrl", value); }
+
     /// <summary>A snapshot of the device's record; empty for an unknown device.</summary>
     public static JavaProperties DeviceProps(string deviceId)
     {

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using PelteTo.Core.Devices;
-using PelteTo.Core.Jobs;
 using PelteTo.Core.Plugins;
 using PelteTo.Core.Security;
 
