@@ -52,14 +52,15 @@ public sealed class AudioSharingPlugin : DevicePlugin
                 throw new NotSupportedException($"the sound output's format ({format}) cannot be shared");
             }
             capture.DataAvailable += (_, e) => Send(socket, target, ToPcm16(e.Buffer, e.BytesRecorded, format.BitsPerSample), format.BlockAlign * 16 / format.BitsPerSample);
-            capture.RecordingStopped += (_, e) =>
+            // Raised on the capture's own thread, which disposing the capture would wait for.
+            capture.RecordingStopped += (_, e) => Task.Run(() =>
             {
                 if (e.Exception != null && Stop())
                 {
                     Log.W(Tag, "Capture stopped: " + e.Exception.Message);
                     Reply(p => p.Set("stopped", true));
                 }
-            };
+            });
             lock (_lock) (_capture, _socket) = (capture, socket);
             capture.StartRecording();
             Reply(p =>

@@ -35,7 +35,6 @@ public sealed class DesktopHostClient : IDisposable
         {
             // A running service answers at once; waiting longer would only delay the fallback capture.
             service.Connect(1000);
-            service.ReadTimeout = 5000;
             var message = DesktopProtocol.Read(service, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
             if (message is not { Type: DesktopProtocol.Offer } m) throw new IOException("The desktop host made no offer");
             offer = DesktopProtocol.FromJson<WorkerOffer>(m.Payload);

@@ -42,7 +42,7 @@ public sealed class RemoteDisplayPlugin : DevicePlugin
     /// <summary>Sessions this PC hosts, by the id of the device that views it.</summary>
     private static readonly ConcurrentDictionary<string, HostSession> Sessions = new();
 
-    private static (bool Value, long At) _driverInstalled = (false, long.MinValue);
+    private static (bool Value, long At) _driverInstalled = (false, long.MinValue / 2);
     private VirtualDisplayDriver.VirtualDisplay? _display;
     private int _displayStarting;
 
@@ -109,7 +109,8 @@ public sealed class RemoteDisplayPlugin : DevicePlugin
 
     private void StartSession(NetworkPacket ready)
     {
-        if (Sessions.TryGetValue(Device.Id, out var previous)) EndSession(previous, "replaced by a new request", tellViewer: false);
+        // A new request replaces the session but keeps the virtual display it may show.
+        if (Sessions.TryGetValue(Device.Id, out var previous)) EndSession(previous, "replaced by a new request", tellViewer: false, removeDisplay: false);
         var display = _display;
         var (sourceWidth, sourceHeight) = display is null ? NativeScreen.PrimaryScreenSize() : (display.Width, display.Height);
         int maxWidth = ready.GetInt("width", 0), maxHeight = ready.GetInt("height", 0);
@@ -250,7 +251,7 @@ public sealed class RemoteDisplayPlugin : DevicePlugin
     }
 
     /// <summary>Ends a session once, whoever asks first: the viewer, the encoder, the device going or the user.</summary>
-    private void EndSession(HostSession session, string reason, bool tellViewer)
+    private void EndSession(HostSession session, string reason, bool tellViewer, bool removeDisplay = true)
     {
         EncoderPipeline? pipeline;
         lock (session)
@@ -270,7 +271,7 @@ public sealed class RemoteDisplayPlugin : DevicePlugin
             packet.Set("reason", reason);
             Device.SendPacket(packet);
         }
-        RemoveDisplay();
+        if (removeDisplay) RemoveDisplay();
         Log.I(Tag, $"Session with {Device.Name} ended: {reason}");
         ActivityLog.Record($"{Device.Name} stopped viewing this PC: {reason}", ActivityKind.Neutral);
         Manager.OnDeviceChanged(Device);
