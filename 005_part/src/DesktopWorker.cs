@@ -44,14 +44,8 @@ internal static class DesktopWorker
             }
             catch (Exception e) { Log.W(Tag, "The app is gone: " + e.Message); cancel.Cancel(); }
         }
-        int adapter = 0, output = 0;
-        try
-        {
-            var target = DesktopCaptureTarget.Resolve(options, InputDesktop.IsSecure(out _)).Output;
-            (adapter, output) = (target.AdapterIndex, target.OutputIndex);
-        }
-        catch (Exception e) { Log.W(Tag, "Screen not resolved yet: " + e.Message); }
-        var pipeline = new EncoderPipeline(adapter, output, options.Fps, options.Bitrate, options.Codec,
+        // Running as SYSTEM, the pipeline resolves the screen from the options on every start; 0, 0 is its fallback.
+        var pipeline = new EncoderPipeline(0, 0, options.Fps, options.Bitrate, options.Codec,
             (accessUnit, keyframe) => Send(DesktopProtocol.AccessUnit, [keyframe ? (byte)1 : (byte)0, .. accessUnit]),
             reason =>
             {

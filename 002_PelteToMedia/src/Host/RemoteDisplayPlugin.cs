@@ -264,17 +264,20 @@ public sealed class RemoteDisplayPlugin : DevicePlugin
         MousepadPlugin.DesktopRoutes.TryRemove(Device.Id, out _);
         try { pipeline?.Stop(); } catch (Exception e) { Log.W(Tag, "Encoder stop: " + e.Message); }
         try { session.Streamer?.Dispose(); } catch { }
-        if (tellViewer)
-        {
-            var packet = new NetworkPacket(TypeDisplay);
-            packet.Set("ready", false);
-            packet.Set("reason", reason);
-            Device.SendPacket(packet);
-        }
+        if (tellViewer) TellEnded(reason);
         if (removeDisplay) RemoveDisplay();
         Log.I(Tag, $"Session with {Device.Name} ended: {reason}");
         ActivityLog.Record($"{Device.Name} stopped viewing this PC: {reason}", ActivityKind.Neutral);
         Manager.OnDeviceChanged(Device);
+    }
+
+    /// <summary>Tells the device that this PC ended what it showed.</summary>
+    private void TellEnded(string reason)
+    {
+        var packet = new NetworkPacket(TypeDisplay);
+        packet.Set("ready", false);
+        packet.Set("reason", reason);
+        Device.SendPacket(packet);
     }
 
     /// <summary>Adds a virtual display (installing the driver first when needed) and asks the device to show it.</summary>
@@ -320,10 +323,7 @@ public sealed class RemoteDisplayPlugin : DevicePlugin
         if (Sessions.TryGetValue(Device.Id, out var session)) EndSession(session, "stopped", tellViewer: true);
         else if (_display != null)
         {
-            var packet = new NetworkPacket(TypeDisplay);
-            packet.Set("ready", false);
-            packet.Set("reason", "stopped");
-            Device.SendPacket(packet);
+            TellEnded("stopped");
             RemoveDisplay();
             Manager.OnDeviceChanged(Device);
         }
