@@ -53,6 +53,25 @@ public class MediaTests
     }
 
     [Fact]
+    public void APictureCutIntoSlices_ReachesTheViewerAsOneFrame()
+    {
+        using var pc = new Pc();
+        var (device, link) = pc.Pair(new TestPeer());
+        using (link)
+        {
+            var (plugin, viewer, ask) = TestViewer.View(device, link);
+            var slices = TestVideo.Frames("h264", sliced: true);
+            // The decoder knows the 30th picture is whole only once the next one begins.
+            using (var streamer = new StreamDisplayStreamer(Dial(ask.GetInt("port"))))
+                TestVideo.Send(streamer.SendAccessUnit, [.. slices, slices[0]]);
+            UntilFrames(viewer.Frames, 30, "decoded pictures");
+            Thread.Sleep(500);
+            Assert.Equal(30, viewer.Frames.Count);
+            plugin.Stop();
+        }
+    }
+
+    [Fact]
     public void OverUdp_ALostChunkAsksForAKeyframe_AndTheNextKeyframeDecodes()
     {
         using var pc = new Pc();

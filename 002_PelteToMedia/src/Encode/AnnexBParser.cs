@@ -6,8 +6,8 @@ namespace PelteTo.Media.Encode;
 
 /// <summary>
 /// Splits an Annex-B H.264/H.265 bytestream into access units. Non-slice NAL units are held and emitted together with the
-/// next slice NAL as one length-prefixed access unit. Parameter sets (SPS/PPS/VPS) are cached and re-emitted with every
-/// keyframe. This keeps the stream decodable from any keyframe even if the encoder didn't re-send the parameter sets.
+/// next slice NAL as one length-prefixed access unit. Parameter sets (SPS/PPS/VPS) are cached and re-emitted before the
+/// first slice of every keyframe. This keeps the stream decodable from any keyframe even if the encoder didn't re-send the parameter sets.
 /// </summary>
 public sealed class AnnexBParser
 {
@@ -126,7 +126,8 @@ public sealed class AnnexBParser
         // these units.
         bool keyframe = IsKeyframeSlice(NalType(slice), _hevc);
         var nals = new List<byte[]>();
-        if (keyframe)
+        // Only the slice that begins a picture (first_mb_in_slice 0, first_slice_segment_in_pic_flag) takes them.
+        if (keyframe && slice.Length > 2 && (slice[_hevc ? 2 : 1] & 0x80) != 0)
         {
             // The VPS only exists in H.265; for H.264 _vps stays null.
             if (_hevc && _vps != null) nals.Add(_vps);

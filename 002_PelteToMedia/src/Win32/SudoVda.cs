@@ -20,9 +20,8 @@ namespace PelteTo.Media.Win32;
 /// get watchdog out: UINT Timeout (seconds, 0 = off); UINT Countdown;</item>
 /// <item>every IOCTL but get-watchdog resets the watchdog; when it runs out the driver removes all its displays.</item>
 /// </list>
-/// Not confirmed (no Windows to run on): that an installed release matches these layouts (its protocol version is not
-/// checked); that RefreshRate in Hz is right for every release (the versions read multiply values below 1000 into
-/// millihertz); that the driver's STATUS_NOT_FOUND for an unknown monitor reaches us as ERROR_NOT_FOUND.
+/// Assumed: an installed release has these layouts (its protocol version is not checked), takes RefreshRate in Hz
+/// (the versions read turn values below 1000 into millihertz), and its STATUS_NOT_FOUND arrives as ERROR_NOT_FOUND.
 /// </summary>
 public static partial class SudoVda
 {

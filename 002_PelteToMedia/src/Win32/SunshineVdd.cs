@@ -7,9 +7,8 @@ namespace PelteTo.Media.Win32;
 
 /// <summary>
 /// The Sunshine virtual display driver (hardware id Root\SunshineVirtualDisplay), controlled through its broker
-/// service (virtualdisplay_broker.exe). The broker's interface is not documented anywhere we have, so this is the
-/// plainest reading and is unconfirmed: the broker serves the local named pipe <c>virtualdisplay_broker</c>; each
-/// connection carries one request and one answer, each a single JSON line:
+/// service (virtualdisplay_broker.exe). Assumed: the broker serves the local named pipe <c>virtualdisplay_broker</c>;
+/// each connection carries one request and one answer, each a single JSON line:
 /// <c>{"cmd":"ping"}</c> → <c>{"ok":true}</c>;
 /// <c>{"cmd":"add","width":W,"height":H,"refresh":R}</c> → <c>{"ok":true,"id":"…","device":"\\.\DISPLAYn"}</c>;
 /// <c>{"cmd":"remove","id":"…"}</c> → <c>{"ok":true}</c>; any failure → <c>{"ok":false,"error":"…"}</c>.

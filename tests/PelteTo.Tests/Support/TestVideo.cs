@@ -17,13 +17,13 @@ internal static class TestVideo
     public const int Width = 320, Height = 240;
     private static readonly ConcurrentDictionary<string, List<(byte[] Data, bool Keyframe)>> Encoded = new();
 
-    /// <summary>30 frames at 30 fps with a keyframe every 10.</summary>
-    public static List<(byte[] Data, bool Keyframe)> Frames(string codec) => Encoded.GetOrAdd(codec, key =>
+    /// <summary>30 frames at 30 fps with a keyframe every 10; sliced, each h264 picture comes as several slices, as the host's x264 sends it.</summary>
+    public static List<(byte[] Data, bool Keyframe)> Frames(string codec, bool sliced = false) => Encoded.GetOrAdd(sliced ? codec + " sliced" : codec, key =>
     {
         var startInfo = new ProcessStartInfo("ffmpeg") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string arg in (codec == "hevc"
             ? "-f lavfi -i testsrc=size=320x240:rate=30 -frames:v 30 -pix_fmt yuv420p -c:v libx265 -x265-params log-level=error:keyint=10:min-keyint=10:bframes=0:scenecut=0 -f hevc pipe:1"
-            : "-f lavfi -i testsrc=size=320x240:rate=30 -frames:v 30 -pix_fmt yuv420p -c:v libx264 -g 10 -bf 0 -sc_threshold 0 -f h264 pipe:1").Split(' '))
+            : "-f lavfi -i testsrc=size=320x240:rate=30 -frames:v 30 -pix_fmt yuv420p -c:v libx264 -g 10 -bf 0 -sc_threshold 0 " + (sliced ? "-tune zerolatency -x264-params sliced-threads=1 -threads 4 " : "") + "-f h264 pipe:1").Split(' '))
             startInfo.ArgumentList.Add(arg);
         using var ffmpeg = Process.Start(startInfo)!;
         _ = ffmpeg.StandardError.ReadToEndAsync();
@@ -35,7 +35,7 @@ internal static class TestVideo
         // A trailing start code lets the parser emit the last picture too.
         byte[] bytes = [.. annexB.ToArray(), 0, 0, 0, 1];
         parser.Feed(bytes, bytes.Length);
-        Assert.Equal(30, frames.Count);
+        Assert.True(sliced ? frames.Count > 30 : frames.Count == 30, $"{frames.Count} access units");
         return frames;
     });
 
