@@ -258,6 +258,7 @@ public partial class App : Application
     {
         // The window is created once and reused; later calls only refresh the pending state and
         // bring it forward.
+        bool created = _controlCenter is null;
         _controlCenter ??= new ControlCenterWindow(
             () => _tray?.ShowHiddenNoticeOnce(),
             RefreshDevices,
@@ -273,6 +274,9 @@ public partial class App : Application
                     ActivityLog.Record(enabled ? "Internet relay enabled" : "Internet relay disabled");
                 },
                 () => _deviceManager?.IsRelayOnline ?? false));
+        // An update found before the window existed gets its banner now, as the poll would have shown it.
+        if (created && _availableUpdate is { } update && !AppConfig.AutoUpdate)
+            _controlCenter.ShowUpdateAvailable(update.Sha, InstallUpdate);
         _controlCenter.SetConnectionPending(_connectionPending);
         _controlCenter.ShowAndActivate();
     }

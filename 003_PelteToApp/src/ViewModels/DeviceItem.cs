@@ -235,6 +235,7 @@ public sealed class DeviceItem : INotifyPropertyChanged
         "KindKey",
         "IsRelayed",
         "CanTransferFiles",
+        "CanBrowse",
         "BrowseDesc",
         "SendDesc",
         "BatteryVisible",
