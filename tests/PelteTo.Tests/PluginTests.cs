@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using PelteTo.Core.Config;
+using PelteTo.Core;
 using PelteTo.Core.Devices;
+using PelteTo.Core.Logging;
 using PelteTo.Core.Plugins;
 using PelteTo.Core.Protocol;
 using PelteTo.Core.Win32;
@@ -125,6 +127,20 @@ public class PluginTests
             string expected = Path.GetFileNameWithoutExtension(name) + " (1).jpg";
             TestEnvironment.Until(() => pc.Listener.Notifications.Contains(("Pixel", "File received", expected)), "the file");
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(downloads, expected)));
+
+            // A sender that closes short of the size it announced leaves no file and no "received".
+            string cut = Guid.NewGuid().ToString("N") + ".jpg";
+            var shortShare = new NetworkPacket(NetworkPacket.TypeShareRequest);
+            shortShare.Set("filename", cut);
+            link.SendWithPayload(shortShare, data, sentBytes: 100_000);
+            TestEnvironment.Until(() =>
+            {
+                bool failed = false;
+                UiThread.Post(() => failed = ActivityLog.Entries.Any(e => e.Text == $"Receiving {cut} from Pixel failed"));
+                return failed;
+            }, "the failed receive");
+            Assert.False(File.Exists(Path.Combine(downloads, cut)));
+            Assert.DoesNotContain(("Pixel", "File received", cut), pc.Listener.Notifications);
         }
     }
 

@@ -59,12 +59,22 @@ public sealed class RelayTests : IDisposable
         return link;
     }
 
+    /// <summary>True once a connection to the relay that the relay closed first has been closed by us too: the relay's
+    /// end is in TIME_WAIT, and none of ours waits in CLOSE_WAIT (/proc/net/tcp gives states and ports in hex).</summary>
+    private bool RefusedDialClosed()
+    {
+        string port = ":" + _relay.Port.ToString("X4");
+        var rows = File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToList();
+        return rows.Any(f => f[1].EndsWith(port) && f[3] == "06") && !rows.Any(f => f[2].EndsWith(port) && f[3] == "08");
+    }
+
     [Fact]
-    public void WeRegisterAndDialAPairedDeviceWhoseIdSortsAbove()
+    public void WeRegisterAndDialAPairedDeviceWhoseIdSortsAbove_AndCloseADialThatFindsItOffline()
     {
         using Pc pc = Online();
         var peer = new TestPeer(id: "zz" + Guid.NewGuid().ToString("N"));
         Device device = PairedOffLan(pc, peer);
+        PairedOffLan(pc, new TestPeer(id: "zz" + Guid.NewGuid().ToString("N")));
         using Socket control = TestRelay.Command("register", ("deviceId", peer.Id));
         Assert.Equal("registered", TestRelay.Read(control)["cmd"]?.GetValue<string>());
 
@@ -80,6 +90,8 @@ public sealed class RelayTests : IDisposable
         Assert.True(pc.Manager.IsRelayed(peer.Id));
         device.Plugins.OfType<PingPlugin>().Single().SendPing();
         link.Expect(NetworkPacket.TypePing);
+        // The same round dialed the other device, which never registered, and the relay refused it.
+        TestEnvironment.Until(RefusedDialClosed, "the refused dial's socket to close");
     }
 
     [Fact]

@@ -63,6 +63,11 @@ public class SftpTests
 
             string copy = session.UniquePath(root, "notes.txt");
             Assert.Equal(root + "/notes (1).txt", copy);
+            // A name that cannot be looked up is not taken as free: here the folder may not be searched.
+            string locked = Path.Combine(sshd.Root, "locked");
+            Directory.CreateDirectory(locked);
+            File.SetUnixFileMode(locked, (UnixFileMode)0b111_111_110);
+            Assert.ThrowsAny<Exception>(() => session.UniquePath(root + "/locked", "notes.txt"));
             Write(session, copy, "written here");
             Assert.Equal("written here", File.ReadAllText(Path.Combine(sshd.Root, "notes (1).txt")));
 

@@ -142,8 +142,9 @@ public sealed class LanLink
                 }
                 catch
                 {
-                    // A failed write on the control stream ends the link.
+                    // A failed write on the control stream ends the link, and the payload port is not served.
                     Disconnect();
+                    listener?.Dispose();
                     throw;
                 }
                 if (listener != null)
@@ -249,9 +250,9 @@ public sealed class LanLink
     {
         if (packet.HasPayloadTransferInfo())
         {
+            Socket? socket = null;
             try
             {
-                Socket socket;
                 // A relay token takes precedence over a port.
                 string? relayToken = packet.PayloadTransferInfo!["relayChannel"]?.GetValue<string>();
                 if (!string.IsNullOrEmpty(relayToken))
@@ -274,6 +275,7 @@ public sealed class LanLink
             }
             catch (Exception ex)
             {
+                socket?.Dispose();
                 // The packet is still delivered without a payload, which plugins check for through
                 // HasPayload.
                 Logging.Log.E("LanLink", "Could not connect to payload socket: " + ex.Message);

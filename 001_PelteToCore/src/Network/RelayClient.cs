@@ -83,7 +83,8 @@ public sealed class RelayClient
         var hp = HostPort() ?? throw new IOException("No relay host configured");
         // Only IPv4 addresses are used.
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        socket.ConnectAsync(hp.Host, hp.Port).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult();
+        try { socket.ConnectAsync(hp.Host, hp.Port).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult(); }
+        catch { socket.Dispose(); throw; }
         try { socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true); } catch { }
         try { socket.NoDelay = true; } catch { }
         return socket;
@@ -203,16 +204,17 @@ public sealed class RelayClient
     {
         // An empty token cannot name a pipe, so no connection is opened.
         if (token.Length == 0) return;
+        Socket? socket = null;
         try
         {
-            Socket socket = Connect();
+            socket = Connect();
             var stream = new NetworkStream(socket, ownsSocket: false);
             Send(stream, new JsonObject { ["cmd"] = "accept", ["token"] = token });
             AwaitOk(socket, stream);
             // After "ok" the socket belongs to the link provider. It is not disposed here.
             _provider.RelayAccept(socket);
         }
-        catch (Exception ex) { Log.E("RelayClient", "Relay accept failed: " + ex.Message); }
+        catch (Exception ex) { socket?.Dispose(); Log.E("RelayClient", "Relay accept failed: " + ex.Message); }
     }
 
     private void DialLoop()
@@ -244,9 +246,10 @@ public sealed class RelayClient
     {
         string? auth = _auth.ComputePairAuth(targetDeviceId);
         if (auth == null) return;
+        Socket? socket = null;
         try
         {
-            Socket socket = Connect();
+            socket = Connect();
             var stream = new NetworkStream(socket, ownsSocket: false);
             Send(stream, new JsonObject { ["cmd"] = "dial", ["deviceId"] = targetDeviceId, ["from"] = AppConfig.DeviceId, ["auth"] = auth });
             AwaitOk(socket, stream);
@@ -255,6 +258,7 @@ public sealed class RelayClient
         }
         catch (Exception ex)
         {
+            socket?.Dispose();
             // A peer reported "offline" is expected between attempts and is not logged. Other
             // failures are logged at warning level.
             if (ex.Message?.Contains("offline", StringComparison.Ordinal) != true)
@@ -290,26 +294,30 @@ public sealed class RelayClient
     {
         var (host, port) = HostPort() ?? throw new IOException("No relay host configured");
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        socket.ConnectAsync(host, port).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult();
-        try { socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true); } catch { }
-        try { socket.NoDelay = true; } catch { }
-        var stream = new NetworkStream(socket, ownsSocket: false);
-        Send(stream, new JsonObject { ["cmd"] = "channel", ["token"] = token });
-        // The wait is longer than the 30 s dial handshake because the relay must pair this channel
-        // with its other end.
-        socket.ReceiveTimeout = 45_000;
-        while (true)
+        try
         {
-            if (JsonNode.Parse(LineIo.ReadSingleLine(socket, stream, 45_000)) is JsonObject message)
+            socket.ConnectAsync(host, port).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult();
+            try { socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true); } catch { }
+            try { socket.NoDelay = true; } catch { }
+            var stream = new NetworkStream(socket, ownsSocket: false);
+            Send(stream, new JsonObject { ["cmd"] = "channel", ["token"] = token });
+            // The wait is longer than the 30 s dial handshake because the relay must pair this channel
+            // with its other end.
+            socket.ReceiveTimeout = 45_000;
+            while (true)
             {
-                string cmd = message["cmd"]?.GetValue<string>() ?? "";
-                if (cmd == "ok")
+                if (JsonNode.Parse(LineIo.ReadSingleLine(socket, stream, 45_000)) is JsonObject message)
                 {
-                    socket.ReceiveTimeout = 0;
-                    return socket;
+                    string cmd = message["cmd"]?.GetValue<string>() ?? "";
+                    if (cmd == "ok")
+                    {
+                        socket.ReceiveTimeout = 0;
+                        return socket;
+                    }
+                    if (cmd == "error") throw new IOException(message["reason"]?.GetValue<string>() ?? "relay error");
                 }
-                if (cmd == "error") throw new IOException(message["reason"]?.GetValue<string>() ?? "relay error");
             }
         }
+        catch { socket.Dispose(); throw; }
     }
 }

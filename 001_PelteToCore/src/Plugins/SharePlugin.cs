@@ -138,6 +138,9 @@ public sealed class SharePlugin : DevicePlugin
                         if (total >= 1 && done >= total)
                             break;
                     }
+                    // A sender that closed short of the size it announced sent only part of the file.
+                    if (total >= 1 && done < total)
+                        throw new IOException($"connection closed after {done} of {total} bytes");
                 }
                 Manager.ShowNotification(Device.Name, "File received", Path.GetFileName(dest));
                 ActivityLog.Record("Received " + Path.GetFileName(dest) + " from " + Device.Name, ActivityKind.Transfer);

@@ -69,7 +69,8 @@ public sealed class SftpSession : IDisposable
                 _hostKeyFingerprint ??= fingerprint;
                 args.CanTrust = string.Equals(_hostKeyFingerprint, fingerprint, StringComparison.Ordinal);
             };
-            c.Connect();
+            try { c.Connect(); }
+            catch { c.Dispose(); throw; }
             _client = c;
             Log.I(nameof(SftpSession), $"Connected to {host}:{port}");
             return c;
@@ -120,10 +121,10 @@ public sealed class SftpSession : IDisposable
         {
             return Connect().Exists(path);
         }
-        catch
+        catch (Renci.SshNet.Common.SftpPathNotFoundException)
         {
-            // Any failure, including a failed connect, reads as "does not exist", which UniquePath
-            // then treats as a free name.
+            // Only a missing path reads as "does not exist", which UniquePath then treats as a free
+            // name; any other failure, a failed connect included, reaches the caller.
             return false;
         }
     }

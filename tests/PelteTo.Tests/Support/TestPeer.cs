@@ -133,8 +133,8 @@ internal sealed class PeerLink : IDisposable
     }
 
     /// <summary>Sends the packet with its payload served over TLS as a device does: from a port of its own, or
-    /// through a relay channel.</summary>
-    public void SendWithPayload(NetworkPacket packet, byte[] data, bool viaRelay = false)
+    /// through a relay channel. With <paramref name="sentBytes"/> it closes after that many, short of the size it announced.</summary>
+    public void SendWithPayload(NetworkPacket packet, byte[] data, bool viaRelay = false, int? sentBytes = null)
     {
         packet.Payload = new Payload(data);
         Func<Socket> open;
@@ -155,7 +155,7 @@ internal sealed class PeerLink : IDisposable
         {
             using Socket socket = open();
             using SecureChannel channel = _tls.Upgrade(socket, AppConfig.DeviceId, isDeviceTrusted: true, TlsRole.Server);
-            channel.Stream.Write(data);
+            channel.Stream.Write(data, 0, sentBytes ?? data.Length);
         });
         Send(packet);
     }
