@@ -90,8 +90,14 @@ public sealed class TrayController : IDisposable
 
     public void Dispose()
     {
+        System.Drawing.Icon? icon = _icon.Icon;
         _icon.Dispose();
+        // The icon does not own the HICON that GetHicon made, so the handle is destroyed here.
+        if (icon != null) DestroyIcon(icon.Handle);
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint icon);
 }
 
 public enum TraySeverity

@@ -189,6 +189,15 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
 
     public void Refresh() => OpenDirectory(CurrentPath);
 
+    /// <summary>Refresh after an operation; Refresh clears the status line, so the operation's failure is set after it.</summary>
+    private void RefreshShowing(string? failure)
+    {
+        Refresh();
+        if (failure == null) return;
+        StatusMessage = failure;
+        RaiseAll();
+    }
+
     // ------------------------------------------------- view state
 
     public void SetSearch(string query)
@@ -393,17 +402,19 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
     {
         RunWorker(() =>
         {
+            string? failure = null;
             foreach (var local in localPaths.Where(File.Exists))
             {
                 string name = Path.GetFileName(local);
                 string label = "Uploading “" + name + "”…";
                 int token = BeginTransfer(label);
+                string? remote = null;
                 try
                 {
                     // CurrentPath belongs to the UI thread, so it is read synchronously through
                     // the dispatcher. UniquePath picks a free name so an upload never overwrites
                     // an existing remote file.
-                    string remote = _session.UniquePath(CurrentPathSnapshot(), name);
+                    remote = _session.UniquePath(CurrentPathSnapshot(), name);
                     using FileStream input = File.OpenRead(local);
                     using Stream output = _session.OpenWrite(remote);
                     CopyWithProgress(input, output, input.Length, token, label);
@@ -411,15 +422,17 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
                 }
                 catch (Exception ex)
                 {
+                    // As with a download, the partial file is removed on a failure or cancel.
+                    if (remote != null) try { _session.Delete(remote); } catch { }
                     if (ex is not OperationCanceledException)
-                        OnMain(() => { StatusMessage = "Upload failed: " + ex.Message; RaiseAll(); });
+                        failure = "Upload failed: " + ex.Message;
                 }
                 EndTransfer(token);
                 // EndTransfer runs before this check so the banner clears even when the loop stops
                 // early on cancel.
                 if (_transferCancelled) break;
             }
-            OnMain(Refresh);
+            OnMain(() => RefreshShowing(failure));
         });
     }
 
@@ -427,15 +440,16 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
     {
         RunWorker(() =>
         {
+            string? failure = null;
             foreach (var entry in entries)
             {
                 try { _session.Delete(entry.Path); }
                 catch (Exception ex)
                 {
-                    OnMain(() => { StatusMessage = "Delete failed: " + ex.Message; RaiseAll(); });
+                    failure = "Delete failed: " + ex.Message;
                 }
             }
-            OnMain(Refresh);
+            OnMain(() => RefreshShowing(failure));
         });
     }
 
@@ -453,12 +467,13 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
             // Avoids a double slash when the current path already ends in '/', for example at a
             // root of "/".
             string path = current.EndsWith('/') ? current + name : current + "/" + name;
+            string? failure = null;
             try { _session.Mkdir(path); }
             catch (Exception ex)
             {
-                OnMain(() => { StatusMessage = "New folder failed: " + ex.Message; RaiseAll(); });
+                failure = "New folder failed: " + ex.Message;
             }
-            OnMain(Refresh);
+            OnMain(() => RefreshShowing(failure));
         });
     }
 
@@ -481,24 +496,28 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
         string current = CurrentPath;
         RunWorker(() =>
         {
+            string? failure = null;
             foreach (var entry in items)
             {
                 try
                 {
+                    // A folder copied into itself would find its copy among its own entries, without end.
+                    if (entry.IsDirectory && (current + "/").StartsWith(entry.Path + "/", StringComparison.Ordinal))
+                        throw new IOException("a folder cannot be pasted into itself");
                     string target = _session.UniquePath(current, entry.Name);
                     if (isCut) _session.Rename(entry.Path, target);
                     else CopyRemote(entry, target);
                 }
                 catch (Exception ex)
                 {
-                    OnMain(() => { StatusMessage = "Paste failed: " + ex.Message; RaiseAll(); });
+                    failure = "Paste failed: " + ex.Message;
                 }
             }
             // A cut entry is moved away by Rename, so its old path no longer exists and the
             // clipboard is emptied. A copy keeps the clipboard, so the same entries can be pasted
             // again.
             if (isCut) OnMain(() => { _clipboard = []; Raise(nameof(CanPaste)); });
-            OnMain(Refresh);
+            OnMain(() => RefreshShowing(failure));
         });
     }
 
@@ -532,12 +551,13 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
             // Remote paths use '/' as the separator. The entry keeps its parent folder and only
             // its last path segment changes.
             string directory = entry.Path[..entry.Path.LastIndexOf('/')];
+            string? failure = null;
             try { _session.Rename(entry.Path, directory + "/" + newName); }
             catch (Exception ex)
             {
-                OnMain(() => { StatusMessage = "Rename failed: " + ex.Message; RaiseAll(); });
+                failure = "Rename failed: " + ex.Message;
             }
-            OnMain(Refresh);
+            OnMain(() => RefreshShowing(failure));
         });
     }
 

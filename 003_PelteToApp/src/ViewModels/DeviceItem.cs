@@ -196,12 +196,12 @@ public sealed class DeviceItem : INotifyPropertyChanged
         Battery = Device.BatteryLevel >= 0
             ? string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"Battery {Device.BatteryLevel}%{(Device.BatteryCharging ? " · charging" : "")}")
-            : "The secure link is up.";
+            : "";
         var sharePlugin = Device.Plugins.OfType<SharePlugin>().FirstOrDefault();
         var transfer = sharePlugin?.ActiveTransfer;
         Transfer = transfer != null
             ? string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"{(transfer.Incoming ? "Receiving" : "Sending")} {transfer.FileName} · {transfer.Transferred / 1024}/{(transfer.Total > 0 ? transfer.Total / 1024 : 63)} KB")
+                $"{(transfer.Incoming ? "Receiving" : "Sending")} {transfer.FileName} · {transfer.Transferred / 1024}/{(transfer.Total > 0 ? (transfer.Total / 1024).ToString(System.Globalization.CultureInfo.InvariantCulture) : "?")} KB")
             : "";
         // A failure computing the key leaves it null rather than aborting the whole refresh.
         VerificationKey = SafeVerificationKey();

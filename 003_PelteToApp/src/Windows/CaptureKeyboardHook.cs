@@ -31,6 +31,8 @@ internal sealed class CaptureKeyboardHook : IDisposable
     private readonly Action? _altEnter;
     private nint _hook;
     private LowLevelKeyboardProc? _proc;
+    // A swallowed key never reaches the async key state, so whether Win is down is kept here.
+    private bool _winHeld;
 
     public CaptureKeyboardHook(Func<bool> captured, ForwardChord forward, Action release, Action? altEnter = null)
     {
@@ -55,6 +57,8 @@ internal sealed class CaptureKeyboardHook : IDisposable
         UnhookWindowsHookEx(_hook);
         _hook = nint.Zero;
         _proc = null;
+        // Win may be let go while no hook sees it.
+        _winHeld = false;
     }
 
     public void Dispose() => Remove();
@@ -71,18 +75,18 @@ internal sealed class CaptureKeyboardHook : IDisposable
         // lParam.
         uint vk = (uint)Marshal.ReadInt32(lParam);
         // VK_LWIN / VK_RWIN are swallowed so the Start menu never opens while capturing.
-        if (vk is 0x5B or 0x5C) return 1;
+        if (vk is 0x5B or 0x5C) { _winHeld = down; return 1; }
         // Bare Shift/Ctrl/Alt presses pass through so Windows keeps their state, which Held() then
         // reads for later keys.
         bool isModifierOnly = vk is 0x10 or 0x11 or 0x12 or 0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5;
         if (isModifierOnly) return CallNextHookEx(_hook, nCode, wParam, lParam);
 
         // Modifier state comes from GetAsyncKeyState because the hook struct carries no modifier
-        // flags.
+        // flags; Win's, which the hook swallows, from the presses it saw.
         bool ctrl = Held(0x11);
         bool alt = Held(0x12);
         bool shift = Held(0x10);
-        bool win = Held(0x5B) || Held(0x5C);
+        bool win = _winHeld;
 
         // Hard escape first: Alt+Esc ends the capture. Never forwarded.
         if (down && vk == 0x1B && alt)
