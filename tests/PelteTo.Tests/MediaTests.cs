@@ -102,6 +102,26 @@ public class MediaTests
     }
 
     [Fact]
+    public void AViewOpenedAgain_IsNotEndedByTheWatchOfTheOneClosedBefore()
+    {
+        using var pc = new Pc();
+        var (device, link) = pc.Pair(new TestPeer());
+        using (link)
+        {
+            // The first view's watch, waking each second, ends a view that got no video in 35 s; this one is closed
+            // half a second before, between two of its wakes.
+            var (plugin, _, _) = TestViewer.View(device, link);
+            Thread.Sleep(34_500);
+            plugin.Stop();
+            Assert.False(link.Expect(RemoteDisplay).GetBoolean("ready", true));
+            var (_, second, _) = TestViewer.View(device, link);
+            Thread.Sleep(6_000);
+            Assert.False(second.Closed);
+            plugin.Stop();
+        }
+    }
+
+    [Fact]
     public void BytesThatAreNoStreamFrameAreDropped_AndAGoodStreamStillDecodes()
     {
         using var pc = new Pc();

@@ -210,6 +210,8 @@ public sealed class RemoteDesktopClientPlugin : DevicePlugin
     /// </summary>
     private void StartWatchdog()
     {
+        // The watch ends with its own session; a session opened after it has a watch of its own.
+        Sessions.TryGetValue(Device.Id, out var watched);
         new Thread(() =>
         {
             long startedAt = Environment.TickCount64;
@@ -219,7 +221,7 @@ public sealed class RemoteDesktopClientPlugin : DevicePlugin
             while (true)
             {
                 Thread.Sleep(1000);
-                if (!Sessions.TryGetValue(Device.Id, out var s))
+                if (!Sessions.TryGetValue(Device.Id, out var s) || s != watched)
                     return;
 
                 long elapsed = Environment.TickCount64 - startedAt;
@@ -232,9 +234,9 @@ public sealed class RemoteDesktopClientPlugin : DevicePlugin
                         s.Viewer.ShowStatus("No video arrived from " + Device.Name);
                         ActivityLog.Record("No video arrived from " + Device.Name, ActivityKind.Neutral);
                         // The pause leaves the status visible for a moment before the window
-                        // closes.
+                        // closes; a session opened again meanwhile is not this one.
                         Thread.Sleep(2500);
-                        Stop("no video arrived");
+                        if (Sessions.TryGetValue(Device.Id, out var latest) && latest == watched) Stop("no video arrived");
                         return;
                     }
                     if (elapsed <= 45_000)
@@ -242,7 +244,7 @@ public sealed class RemoteDesktopClientPlugin : DevicePlugin
                     s.Viewer.ShowStatus("The video could not be decoded");
                     ActivityLog.Record(Device.Name + "'s video could not be decoded", ActivityKind.Neutral);
                     Thread.Sleep(2500);
-                    Stop("could not decode");
+                    if (Sessions.TryGetValue(Device.Id, out var current) && current == watched) Stop("could not decode");
                     return;
                 }
 

@@ -59,6 +59,12 @@ public static class DirectVideoListener
             {
                 Socket socket;
                 try { socket = listener.AcceptSocket(); }
+                catch (SocketException ex)
+                {
+                    // A connection that failed before it was taken leaves the listener working.
+                    Core.Logging.Log.W("DirectVideo", "Accept failed: " + ex.Message);
+                    continue;
+                }
                 catch (Exception ex)
                 {
                     Core.Logging.Log.W("DirectVideo", "Accept failed: " + ex.Message);
@@ -103,6 +109,8 @@ public static class DirectVideoListener
                     sent += chunk.Length;
                 }
             }
+            // A retry with the same token replaces the earlier connection, which is closed.
+            if (Pending.TryRemove(token, out (Socket Socket, long Created) earlier)) { try { earlier.Socket.Dispose(); } catch { } }
             Pending[token] = (socket, Environment.TickCount64);
         }
         catch

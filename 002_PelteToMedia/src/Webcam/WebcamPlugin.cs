@@ -112,9 +112,14 @@ public sealed class WebcamPlugin : DevicePlugin
             Device.SendPacket(keyframe);
         });
 
-        // If the video receiver cannot start, nothing is marked active and no start packet is
-        // sent.
-        if (!client.Start()) return;
+        // If the video receiver cannot start, nothing is marked active, no start packet is sent,
+        // and the virtual camera is closed again.
+        if (!client.Start())
+        {
+            try { vcam.Dispose(); } catch { }
+            _vcam = null;
+            return;
+        }
         _client = client;
 
         // A 1 MiB receive buffer absorbs bursts of PCM datagrams while the audio thread is busy
