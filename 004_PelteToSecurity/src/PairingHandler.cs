@@ -41,13 +41,15 @@ internal sealed class PairingHandler : IPairingHandler
     /// </summary>
     private void StartTimer(int seconds, Action onTimeout)
     {
-        // Cancelling outside the lock and creating inside it means a timeout callback already
-        // running may still fire after a restart.
+        // The timeout runs under the lock, and only while its timer is still the current one, so
+        // a packet or restart that cancels it either comes first or finds the timed-out state.
         CancelTimer();
         lock (_timerLock)
         {
-            _timer = new Timer(_ => onTimeout(), null,
+            Timer? timer = null;
+            timer = new Timer(_ => { lock (_timerLock) { if (_timer == timer) onTimeout(); } }, null,
                 TimeSpan.FromSeconds(seconds), Timeout.InfiniteTimeSpan);
+            _timer = timer;
         }
     }
 
@@ -226,7 +228,7 @@ internal sealed class PairingHandler : IPairingHandler
     private void PairingDone()
     {
         // Paired is set before the callback so that callback sees the final state; a throwing
-        // callback rolls it back.
+        // callback rolls it back, and the peer, which believes the pairing done, is told.
         State = PairState.Paired;
         try
         {
@@ -236,6 +238,10 @@ internal sealed class PairingHandler : IPairingHandler
         {
             State = PairState.NotPaired;
             Log.E("PairingHandler", "Storing the pairing failed: " + e.Message);
+            var unpair = new NetworkPacket("kdeconnect.pair");
+            unpair.Set("pair", false);
+            _peer.SendPacket(unpair);
+            _callback.PairingFailed("Storing the pairing failed");
         }
     }
 
