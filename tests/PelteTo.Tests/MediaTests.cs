@@ -61,9 +61,10 @@ public class MediaTests
         {
             var (plugin, viewer, ask) = TestViewer.View(device, link);
             var slices = TestVideo.Frames("h264", sliced: true);
-            // The decoder knows the 30th picture is whole only once the next one begins.
-            using (var streamer = new StreamDisplayStreamer(Dial(ask.GetInt("port"))))
-                TestVideo.Send(streamer.SendAccessUnit, [.. slices, slices[0]]);
+            // The decoder knows the 30th picture is whole only once the next one begins. The stream stays open, as its
+            // end would end the session before the last pictures are drawn.
+            using var streamer = new StreamDisplayStreamer(Dial(ask.GetInt("port")));
+            TestVideo.Send(streamer.SendAccessUnit, [.. slices, slices[0]]);
             UntilFrames(viewer.Frames, 30, "decoded pictures");
             Thread.Sleep(500);
             Assert.Equal(30, viewer.Frames.Count);
@@ -140,8 +141,9 @@ public class MediaTests
                 udp.Send(chunk, chunk.Length, "127.0.0.1", port);
             }
             using (var socket = Dial(port)) socket.Send(noise);
-            using (var streamer = new StreamDisplayStreamer(Dial(port)))
-                TestVideo.Send(streamer.SendAccessUnit, TestVideo.Frames("h264"));
+            // The good stream stays open: its own end would end the session.
+            using var streamer = new StreamDisplayStreamer(Dial(port));
+            TestVideo.Send(streamer.SendAccessUnit, TestVideo.Frames("h264"));
             UntilFrames(viewer.Frames, 5, "decoded frames");
             Assert.True(plugin.IsActive);
             plugin.Stop();
