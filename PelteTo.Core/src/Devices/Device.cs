@@ -181,14 +181,14 @@ public sealed class Device : LanLink.IPacketReceiver, IPairingPeer
             // A paired record always needs a certificate. Without one the pairing fails here
             // instead of saving a record that can never load.
             X509Certificate2 cert = info.Certificate ?? throw new InvalidOperationException($"Pairing with {_device.Id} completed without a certificate");
-            _device._manager.Certificates.StoreDeviceCertificate(_device.Id, cert, new Action<JavaProperties>(props =>
+            _device._manager.Certificates.StoreDeviceCertificate(_device.Id, cert, props =>
             {
                 props.Set("deviceName", info.Name);
                 props.Set("deviceType", info.Type.ToProtocolString());
                 props.Set("protocolVersion", info.ProtocolVersion.ToString(CultureInfo.InvariantCulture));
                 // "paired"="true" is what FromLink checks after a restart.
                 props.Set("paired", "true");
-            }));
+            });
             _device.ReloadPlugins();
             ActivityLog.Record($"Paired with {_device.Name}", ActivityKind.Success);
             _device._manager.OnDeviceChanged(_device);
