@@ -110,8 +110,8 @@ public sealed class LanLink
         // can go out during a file transfer.
         lock (_sendLock)
         {
-            SecureChannel? c = _channel;
-            if (c == null)
+            SecureChannel? channel = _channel;
+            if (channel == null)
                 return false;
             try
             {
@@ -137,8 +137,8 @@ public sealed class LanLink
                 {
                     // The packet has to reach the peer before the payload is served, because it
                     // carries the port or relay token the peer needs to fetch the payload.
-                    c.Stream.Write(packet.SerializeToUtf8());
-                    c.Stream.Flush();
+                    channel.Stream.Write(packet.SerializeToUtf8());
+                    channel.Stream.Flush();
                 }
                 catch
                 {
@@ -270,8 +270,8 @@ public sealed class LanLink
                     socket = new Socket(peer.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                     socket.ConnectAsync(new IPEndPoint(peer, port)).WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
                 }
-                SecureChannel sc = _channelFactory.Upgrade(socket, DeviceId, isDeviceTrusted: true, TlsRole.Client);
-                packet.Payload = new Payload(sc, packet.PayloadSize);
+                SecureChannel channel = _channelFactory.Upgrade(socket, DeviceId, isDeviceTrusted: true, TlsRole.Client);
+                packet.Payload = new Payload(channel, packet.PayloadSize);
             }
             catch (Exception ex)
             {
