@@ -80,10 +80,10 @@ public sealed class RelayClient
 
     private static Socket Connect()
     {
-        var hp = HostPort() ?? throw new IOException("No relay host configured");
+        var relay = HostPort() ?? throw new IOException("No relay host configured");
         // Only IPv4 addresses are used.
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        try { socket.ConnectAsync(hp.Host, hp.Port).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult(); }
+        try { socket.ConnectAsync(relay.Host, relay.Port).WaitAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult(); }
         catch { socket.Dispose(); throw; }
         try { socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true); } catch { }
         try { socket.NoDelay = true; } catch { }
