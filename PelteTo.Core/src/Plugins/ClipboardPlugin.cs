@@ -55,8 +55,8 @@ public sealed class ClipboardPlugin : DevicePlugin
             return false;
         }
         // Remember it, so the reflection of our own send is not sent back
-        foreach (ClipboardPlugin cp in device.Plugins.OfType<ClipboardPlugin>())
-            cp._lastContent = text;
+        foreach (ClipboardPlugin plugin in device.Plugins.OfType<ClipboardPlugin>())
+            plugin._lastContent = text;
         var p = new NetworkPacket(NetworkPacket.TypeClipboard);
         p.Set("content", text);
         bool ok = device.SendPacket(p);
