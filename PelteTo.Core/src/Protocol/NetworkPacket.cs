@@ -125,14 +125,14 @@ public sealed class NetworkPacket
     /// Reads an array of strings; null when the key is missing or not an array, non-string items are skipped.
     public IReadOnlySet<string>? GetStringSet(string key)
     {
-        if (_body[key] is not JsonArray a) return null;
-        HashSet<string> r = new();
-        foreach (var node in a)
+        if (_body[key] is not JsonArray array) return null;
+        HashSet<string> strings = new();
+        foreach (var node in array)
         {
             if (node is JsonValue v && v.TryGetValue<string>(out var s))
-                r.Add(s);
+                strings.Add(s);
         }
-        return r;
+        return strings;
     }
 
     // -- Body mutators ------------------------------------------------------
