@@ -18,10 +18,10 @@ public sealed record RemoteEntry(
 /// </summary>
 public sealed class SftpSession : IDisposable
 {
-    readonly string host;
-    readonly int port;
-    readonly string user;
-    readonly string password;
+    readonly string _host;
+    readonly int _port;
+    readonly string _user;
+    readonly string _password;
     readonly object _lock = new();
     SftpClient? _client;
     string? _hostKeyFingerprint;
@@ -30,10 +30,10 @@ public sealed class SftpSession : IDisposable
 
     public SftpSession(string host, int port, string user, string password, string rootPath)
     {
-        this.host = host;
-        this.port = port;
-        this.user = user;
-        this.password = password;
+        _host = host;
+        _port = port;
+        _user = user;
+        _password = password;
         RootPath = rootPath;
     }
 
@@ -56,11 +56,11 @@ public sealed class SftpSession : IDisposable
                 // toss
             }
 
-            var c = new SftpClient(new PasswordConnectionInfo(host, port, user, password)
+            var client = new SftpClient(new PasswordConnectionInfo(_host, _port, _user, _password)
             {
                 Timeout = TimeSpan.FromSeconds(10),
             });
-            c.HostKeyReceived += (_, args) =>
+            client.HostKeyReceived += (_, args) =>
             {
                 // The first host key seen is pinned for the rest of the session.
                 var fingerprint = args.FingerPrintSHA256;
@@ -69,11 +69,11 @@ public sealed class SftpSession : IDisposable
                 _hostKeyFingerprint ??= fingerprint;
                 args.CanTrust = string.Equals(_hostKeyFingerprint, fingerprint, StringComparison.Ordinal);
             };
-            try { c.Connect(); }
-            catch { c.Dispose(); throw; }
-            _client = c;
-            Log.I(nameof(SftpSession), $"Connected to {host}:{port}");
-            return c;
+            try { client.Connect(); }
+            catch { client.Dispose(); throw; }
+            _client = client;
+            Log.I(nameof(SftpSession), $"Connected to {_host}:{_port}");
+            return client;
         }
     }
 
