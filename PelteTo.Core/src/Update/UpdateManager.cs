@@ -59,10 +59,10 @@ public static class UpdateManager
     /// </summary>
     public static bool LaunchSilentInstall(string msiPath, string configDir)
     {
-        static string Q(string value) => "'" + value.Replace("'", "''") + "'";
+        static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
         string log = Path.Combine(configDir, "update-install.log");
-        string script = "Start-Process msiexec.exe -Wait -ArgumentList '/i', " + Q("\"" + msiPath + "\"") + ", '/qn', '/norestart', '/l*v', "
-            + Q("\"" + log + "\"") + "\nStart-Process " + Q(Environment.ProcessPath ?? "PelteTo.exe") + " -ArgumentList '--after-update'\n";
+        string script = "Start-Process msiexec.exe -Wait -ArgumentList '/i', " + Quote("\"" + msiPath + "\"") + ", '/qn', '/norestart', '/l*v', "
+            + Quote("\"" + log + "\"") + "\nStart-Process " + Quote(Environment.ProcessPath ?? "PelteTo.exe") + " -ArgumentList '--after-update'\n";
         var startInfo = new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true };
         foreach (string arg in new[] { "-NoProfile", "-ExecutionPolicy", "Bypass", "-WindowStyle", "Hidden", "-EncodedCommand",
             Convert.ToBase64String(Encoding.Unicode.GetBytes(script)) })
