@@ -258,7 +258,7 @@ public sealed class LanLink
                 if (!string.IsNullOrEmpty(relayToken))
                 {
                     // Payload relayed over the internet
-                    socket = RelayClient.OpenChannel(relayToken!);
+                    socket = RelayClient.OpenChannel(relayToken);
                 }
                 else
                 {
