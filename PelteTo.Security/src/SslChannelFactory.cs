@@ -30,12 +30,11 @@ public sealed class SslChannelFactory : ISecureChannelFactory
 
     public SecureChannel Upgrade(Socket socket, string deviceId, bool isDeviceTrusted, TlsRole role)
     {
-        string peerDeviceId = deviceId;
         // A trusted device has to present the certificate stored for it.
         X509Certificate2? approved = isDeviceTrusted
-            ? _certificates.GetDeviceCertificate(peerDeviceId)
+            ? _certificates.GetDeviceCertificate(deviceId)
                 ?? throw new AuthenticationException(
-                    peerDeviceId + " is marked trusted but has no readable stored certificate")
+                    deviceId + " is marked trusted but has no readable stored certificate")
             : null;
 
         int previousSendTimeout = socket.SendTimeout;
@@ -59,7 +58,7 @@ public sealed class SslChannelFactory : ISecureChannelFactory
                 {
                     // Any string satisfies the TLS API here; nothing in the
                     // validation callback looks at it.
-                    TargetHost = TargetHost(socket, peerDeviceId),
+                    TargetHost = TargetHost(socket, deviceId),
                     ClientCertificates = [own],
                     LocalCertificateSelectionCallback = (_, _, _, _, _) => own,
                     EnabledSslProtocols = SslProtocols.Tls12,
@@ -93,7 +92,7 @@ public sealed class SslChannelFactory : ISecureChannelFactory
         {
             try { stream.Dispose(); } catch { }
             throw new AuthenticationException(
-                "Handshake with " + peerDeviceId + " produced no peer certificate");
+                "Handshake with " + deviceId + " produced no peer certificate");
         }
 
         socket.SendTimeout = previousSendTimeout;
@@ -108,7 +107,7 @@ public sealed class SslChannelFactory : ISecureChannelFactory
             // Returning false here fails the handshake and reaches the catch above.
             if (presented == null)
             {
-                Log.E("SslChannelFactory", peerDeviceId + " presented no certificate");
+                Log.E("SslChannelFactory", deviceId + " presented no certificate");
                 return false;
             }
             // A private copy outlives the handshake and survives the SslStream's own disposal.
@@ -120,7 +119,7 @@ public sealed class SslChannelFactory : ISecureChannelFactory
             // fails for a trusted device.
             if (((ReadOnlySpan<byte>)approved.RawData).SequenceEqual(peer.RawData)) return true;
             Log.E("SslChannelFactory",
-                "Certificate for " + peerDeviceId + " does not match the pinned one; refusing");
+                "Certificate for " + deviceId + " does not match the pinned one; refusing");
             return false;
         }
     }
