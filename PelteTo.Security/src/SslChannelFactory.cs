@@ -117,7 +117,7 @@ public sealed class SslChannelFactory : ISecureChannelFactory
             if (approved == null) return true;
             // A byte-for-byte DER comparison, so a re-issued certificate with the same key still
             // fails for a trusted device.
-            if (((ReadOnlySpan<byte>)approved.RawData).SequenceEqual(peer.RawData)) return true;
+            if (approved.RawData.SequenceEqual(peer.RawData)) return true;
             Log.E("SslChannelFactory",
                 "Certificate for " + deviceId + " does not match the pinned one; refusing");
             return false;
