@@ -276,10 +276,10 @@ internal sealed class PairingHandler : IPairingHandler
         byte[] stamp = System.Text.Encoding.UTF8.GetBytes(
             timestamp.ToString(CultureInfo.InvariantCulture));
         var blob = new byte[ordered.Length + stamp.Length];
-        int o = 0;
-        ordered.AsSpan().CopyTo(blob.AsSpan(o, ordered.Length)); o += ordered.Length;
+        int offset = 0;
+        ordered.AsSpan().CopyTo(blob.AsSpan(offset, ordered.Length)); offset += ordered.Length;
         // Key bytes then the decimal timestamp in ASCII digits, e.g. 1700000000 adds ten bytes.
-        stamp.AsSpan().CopyTo(blob.AsSpan(o, stamp.Length)); o += stamp.Length;
+        stamp.AsSpan().CopyTo(blob.AsSpan(offset, stamp.Length)); offset += stamp.Length;
         return HumanReadableHash(blob);
     }
 
