@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Security.Principal;
 using PelteTo.Core.Config;
 using PelteTo.Core.Devices;
@@ -9,8 +10,6 @@ using PelteTo.Media.Desktop;
 using PelteTo.Media.Host;
 using PelteTo.Media.Transport;
 using PelteTo.Security;
-using ControlChannel = System.IO.Pipes.NamedPipeServerStream;
-using AgentShutdown = System.Threading.EventWaitHandle;
 
 /// <summary>
 /// Hosts a restricted device manager at the login screen, with pairing refused and each device
@@ -99,8 +98,8 @@ internal static class PreLoginAgent
         Environment.SetEnvironmentVariable("PELTETO_CONFIG_DIR", directory);
         // Both events must already exist; OpenExisting throws otherwise, so the agent cannot run
         // without a supervising service.
-        using var shutdown = AgentShutdown.OpenExisting(@"Global\" + name + ".stop");
-        using var handoff = AgentShutdown.OpenExisting(@"Global\" + name + ".handoff");
+        using var shutdown = EventWaitHandle.OpenExisting(@"Global\" + name + ".stop");
+        using var handoff = EventWaitHandle.OpenExisting(@"Global\" + name + ".handoff");
         var certificates = new CertificateStore();
         DeviceManager? manager = null;
         // The factory is needed by the manager it constructs. Resolve after
@@ -151,7 +150,7 @@ internal sealed class PreLoginCoordinator : IDisposable
     private readonly CancellationToken stop;
     private readonly object _gate = new();
     private DesktopNative.WorkerProcess? _agent;
-    private AgentShutdown? _handoff;
+    private EventWaitHandle? _handoff;
     private Process? _userApp;
 
     private static string AppPath => Path.GetFullPath(Path.Combine(
@@ -283,7 +282,7 @@ internal sealed class PreLoginCoordinator : IDisposable
     {
         while (!stop.IsCancellationRequested)
         {
-            ControlChannel? server = null;
+            NamedPipeServerStream? server = null;
             try
             {
                 server = DesktopProtocol.Server("PelteTo.Unattended.v1");
