@@ -327,7 +327,7 @@ internal sealed class PreLoginCoordinator : IDisposable
                     }
                     // Answer only once the host has gone.
                     if (observed)
-                        await DesktopProtocol.Write(server, 1, Array.Empty<byte>(),
+                        await DesktopProtocol.Write(server, DesktopProtocol.Offer, Array.Empty<byte>(),
                             stop);
                 }
                 finally { requester?.Dispose(); }

@@ -113,7 +113,7 @@ internal sealed class DesktopService : ServiceBase
                 // Limits the offer write to three seconds so an unresponsive client cannot hold up
                 // the accept loop.
                 using var offerCancel = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-                await DesktopProtocol.Write(pipe, 1, DesktopProtocol.Json(
+                await DesktopProtocol.Write(pipe, DesktopProtocol.Offer, DesktopProtocol.Json(
                     new DesktopHostClient.WorkerOffer(name, worker.Process.Id)),
                     offerCancel.Token);
             }
