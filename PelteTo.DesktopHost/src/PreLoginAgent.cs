@@ -113,7 +113,7 @@ internal static class PreLoginAgent
             if (AppConfig.RelayEnabled)
             {
                 DirectVideoListener.Start();
-                UpnpPortMapper.MaintainMapping(1764, "PelteTo direct video");
+                UpnpPortMapper.MaintainMapping(DirectVideoListener.Port, "PelteTo direct video");
             }
             manager.Start();
             PreLoginConfiguration.RecordNetworkReady(Process.GetCurrentProcess().SessionId);
