@@ -23,8 +23,8 @@ internal static class PreLoginAgent
     /// </summary>
     private sealed class RestrictedFactory : IPluginFactory
     {
-        private readonly Func<Device, RemoteDisplayPlugin> create;
-        public RestrictedFactory(Func<Device, RemoteDisplayPlugin> create) => this.create = create;
+        private readonly Func<Device, RemoteDisplayPlugin> _create;
+        public RestrictedFactory(Func<Device, RemoteDisplayPlugin> create) => _create = create;
         public IReadOnlySet<string> AllIncomingCapabilities => PreLoginAccessPolicy.Incoming;
         public IReadOnlySet<string> AllOutgoingCapabilities => PreLoginAccessPolicy.Outgoing;
         /// <summary>
@@ -35,7 +35,7 @@ internal static class PreLoginAgent
         {
             if (AppConfig.DisabledPlugins(device.Id).Contains("remotedisplay"))
                 return Array.Empty<IDevicePlugin>();
-            var display = create(device);
+            var display = _create(device);
             display.OnCreate();
             var keyboard = new SessionKeyboard(device.Id);
             // The display is wrapped so only packets allowed by the pre-login policy reach it.
@@ -45,31 +45,31 @@ internal static class PreLoginAgent
 
     private sealed class DesktopOnly : IDevicePlugin
     {
-        private readonly RemoteDisplayPlugin display;
-        public DesktopOnly(RemoteDisplayPlugin display) => this.display = display;
+        private readonly RemoteDisplayPlugin _display;
+        public DesktopOnly(RemoteDisplayPlugin display) => _display = display;
         public bool OnPacketReceived(NetworkPacket packet)
         {
             // A remote display packet the policy rejects is still reported as handled, so it goes
             // no further; any other type is left unclaimed.
             if (!PreLoginAccessPolicy.AllowsDisplayPacket(packet))
                 return packet.Type == "kdeconnect.remotedisplay";
-            return display.OnPacketReceived(packet);
+            return _display.OnPacketReceived(packet);
         }
-        public void Stop() => display.StopUseAsDisplay();
-        public void OnDestroy() => display.OnDestroy();
+        public void Stop() => _display.StopUseAsDisplay();
+        public void OnDestroy() => _display.OnDestroy();
     }
 
     private sealed class SessionKeyboard : IDevicePlugin
     {
-        private readonly string device;
-        public SessionKeyboard(string id) => device = id;
+        private readonly string _deviceId;
+        public SessionKeyboard(string id) => _deviceId = id;
         public bool OnPacketReceived(NetworkPacket packet)
         {
             if (packet.Type != "kdeconnect.mousepad.request")
                 return false;
             // Mousepad requests are claimed even when no desktop route exists for the device, and
             // are then dropped.
-            if (MousepadPlugin.DesktopRoutes.TryGetValue(device, out var route))
+            if (MousepadPlugin.DesktopRoutes.TryGetValue(_deviceId, out var route))
                 route(packet);
             return true;
         }
@@ -147,7 +147,7 @@ internal sealed class PreLoginCoordinator : IDisposable
     /// Every field below is read and written only under _gate, since Monitor, Coordinate, IsAgent
     /// and Dispose run concurrently.
     /// </summary>
-    private readonly CancellationToken stop;
+    private readonly CancellationToken _stop;
     private readonly object _gate = new();
     private DesktopNative.WorkerProcess? _agent;
     private EventWaitHandle? _handoff;
@@ -156,7 +156,7 @@ internal sealed class PreLoginCoordinator : IDisposable
     private static string AppPath => Path.GetFullPath(Path.Combine(
         AppContext.BaseDirectory, "..", "PelteTo.exe"));
 
-    public PreLoginCoordinator(CancellationToken stop) => this.stop = stop;
+    public PreLoginCoordinator(CancellationToken stop) => _stop = stop;
     public void Start()
     {
         _ = Monitor();
@@ -209,7 +209,7 @@ internal sealed class PreLoginCoordinator : IDisposable
     /// </summary>
     private async Task Monitor()
     {
-        while (!stop.IsCancellationRequested)
+        while (!_stop.IsCancellationRequested)
         {
             try
             {
@@ -258,7 +258,7 @@ internal sealed class PreLoginCoordinator : IDisposable
                         }
                     }
                 }
-                await Task.Delay(1000, stop);
+                await Task.Delay(1000, _stop);
             }
             catch (OperationCanceledException)
             {
@@ -280,13 +280,13 @@ internal sealed class PreLoginCoordinator : IDisposable
     /// </summary>
     private async Task Coordinate()
     {
-        while (!stop.IsCancellationRequested)
+        while (!_stop.IsCancellationRequested)
         {
             NamedPipeServerStream? server = null;
             try
             {
                 server = DesktopProtocol.Server("PelteTo.Unattended.v1");
-                await server.WaitForConnectionAsync(stop);
+                await server.WaitForConnectionAsync(_stop);
                 // The pid comes from the pipe connection itself, not from anything the client
                 // sends.
                 var pid = checked((int)DesktopProtocol.ClientPid(server));
@@ -311,7 +311,7 @@ internal sealed class PreLoginCoordinator : IDisposable
                         _handoff?.Set();
                     }
                     var observed = false;
-                    while (!stop.IsCancellationRequested)
+                    while (!_stop.IsCancellationRequested)
                     {
                         lock (_gate)
                         {
@@ -323,12 +323,12 @@ internal sealed class PreLoginCoordinator : IDisposable
                             observed = _agent is null || _agent.Process.HasExited;
                         }
                         if (observed) break;
-                        await Task.Delay(200, stop);
+                        await Task.Delay(200, _stop);
                     }
                     // Answer only once the host has gone.
                     if (observed)
                         await DesktopProtocol.Write(server, DesktopProtocol.Offer, Array.Empty<byte>(),
-                            stop);
+                            _stop);
                 }
                 finally { requester?.Dispose(); }
             }
