@@ -154,10 +154,10 @@ public static class DirectVideoListener
     private static void Purge()
     {
         long now = Environment.TickCount64;
-        foreach ((string key, (Socket Socket, long t)) in Pending)
+        foreach ((string key, (Socket Socket, long created)) in Pending)
         {
-            if (now - t <= PendingTtlMs) continue;
-            if (Pending.TryRemove(key, out (Socket s, long Created) e)) { try { e.s.Dispose(); } catch { } }
+            if (now - created <= PendingTtlMs) continue;
+            if (Pending.TryRemove(key, out (Socket Socket, long Created) stale)) { try { stale.Socket.Dispose(); } catch { } }
         }
     }
 }
