@@ -266,7 +266,7 @@ public static class DriverInstaller
 
         using var process = Process.Start(psi)!;
         var errTask = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd() + await2(errTask);
+        var output = process.StandardOutput.ReadToEnd() + ResultOf(errTask);
         process.WaitForExit();
         if (!string.IsNullOrWhiteSpace(output)) Log.I(nameof(DriverInstaller), output.Trim());
 
@@ -291,6 +291,6 @@ public static class DriverInstaller
         Log.I(nameof(DriverInstaller), "Driver install: " + outcome);
         return process.ExitCode == 0;
 
-        static string await2(Task<string> task) => task.GetAwaiter().GetResult();
+        static string ResultOf(Task<string> task) => task.GetAwaiter().GetResult();
     }
 }
