@@ -221,11 +221,11 @@ public static class DriverInstaller
     private static bool RunElevated(string packageDir, string installDir, List<ElevatedStep> steps)
     {
         // Quote a value for a PowerShell single-quoted literal ('' is the escape).
-        static string Q(string v) => "'" + v.Replace("'", "''") + "'";
+        static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
 
         var logFile = Path.Combine(AppConfig.ConfigDir, "driver-install.log");
         var command = new System.Text.StringBuilder();
-        command.Append("$log = ").Append(Q(logFile)).Append('\n');
+        command.Append("$log = ").Append(Quote(logFile)).Append('\n');
         command.Append("Set-Content -Path $log -Value '' -Encoding UTF8\n");
         command.Append("function Step($exe, $a, $allowed) {\n");
         command.Append("  Add-Content -Path $log -Value ('> ' + $exe + ' ' + ($a -join ' ')) -Encoding UTF8\n");
@@ -237,14 +237,14 @@ public static class DriverInstaller
         command.Append("}\n");
         // Copy the package into the install directory before running the steps.
         command.Append("try {\n");
-        command.Append("  New-Item -ItemType Directory -Force -Path ").Append(Q(installDir)).Append(" | Out-Null\n");
-        command.Append("  Copy-Item -Path ").Append(Q(Path.Combine(packageDir, "*"))).Append(" -Destination ").Append(Q(installDir)).Append(" -Force -Recurse\n");
-        command.Append("  Add-Content -Path $log -Value ('copied package to ' + ").Append(Q(installDir)).Append(") -Encoding UTF8\n");
+        command.Append("  New-Item -ItemType Directory -Force -Path ").Append(Quote(installDir)).Append(" | Out-Null\n");
+        command.Append("  Copy-Item -Path ").Append(Quote(Path.Combine(packageDir, "*"))).Append(" -Destination ").Append(Quote(installDir)).Append(" -Force -Recurse\n");
+        command.Append("  Add-Content -Path $log -Value ('copied package to ' + ").Append(Quote(installDir)).Append(") -Encoding UTF8\n");
         command.Append("} catch { Add-Content -Path $log -Value (\"copy failed: $_\") -Encoding UTF8; exit 2 }\n");
         foreach (var step in steps)
         {
-            command.Append("Step ").Append(Q(step.Exe)).Append(" @(")
-                .Append(string.Join(",", step.Args.Select(Q))).Append(')')
+            command.Append("Step ").Append(Quote(step.Exe)).Append(" @(")
+                .Append(string.Join(",", step.Args.Select(Quote))).Append(')')
                 .Append(" @(").Append(string.Join(",", step.AllowedExitCodes)).Append(")\n");
         }
         command.Append("exit 0\n");
