@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using PelteTo.Core.Config;
 using PelteTo.Core.Logging;
-using PelteTo.Media.Win32;
 
 namespace PelteTo.Media.Win32;
 
