@@ -131,8 +131,8 @@ public sealed class RemoteDesktopClientPlugin : DevicePlugin
             OnPointer = SendPointer,
             OnScroll = SendScroll,
             OnText = text => SendKey(text, null, false, false, false, false),
-            OnSpecialKey = (code, c, a, s, m) => SendKey(null, code, c, a, s, m),
-            OnModifiedKey = (key, c, a, s, m) => SendKey(key, null, c, a, s, m),
+            OnSpecialKey = (code, ctrl, alt, shift, meta) => SendKey(null, code, ctrl, alt, shift, meta),
+            OnModifiedKey = (key, ctrl, alt, shift, meta) => SendKey(key, null, ctrl, alt, shift, meta),
             OnClosed = () => new Thread(() => Stop("closed"))
             {
                 IsBackground = true,
