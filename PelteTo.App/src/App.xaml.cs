@@ -238,7 +238,7 @@ public partial class App : Application
             DirectVideoListener.Start();
             // The direct-video port is mapped only while the relay is enabled, matching the
             // listener started above.
-            UpnpPortMapper.MaintainMapping(1764, "PelteTo direct video");
+            UpnpPortMapper.MaintainMapping(DirectVideoListener.Port, "PelteTo direct video");
         }
 
         // The device manager starts last, after revocations are reconciled, so it never loads
