@@ -38,7 +38,7 @@ public sealed class DeviceItem : INotifyPropertyChanged
         AccessDesc = "";
         // Each device gets one toggle per row, in the same order as ToggleRows.
         PluginToggles = [.. ToggleRows
-            .Select(row => new PluginToggle(device, row.Item1, row.Item2, row.Item3, row.Item4))];
+            .Select(row => new PluginToggle(device, row.Key, row.Label, row.IconKey, row.Meta))];
     }
 
     public Device Device { get; }
@@ -176,10 +176,10 @@ public sealed class DeviceItem : INotifyPropertyChanged
                                             : "Extend this PC onto the device");
 
         // Device access (device → this PC)
-        var vncClient = Device.Plugins.OfType<global::PelteTo.Media.Plugins.RemoteDesktopClientPlugin>().FirstOrDefault();
-        bool viewingActive = vncClient?.IsActive ?? false;
+        var desktopClient = Device.Plugins.OfType<global::PelteTo.Media.Plugins.RemoteDesktopClientPlugin>().FirstOrDefault();
+        bool viewingActive = desktopClient?.IsActive ?? false;
         bool deviceIsComputer = Device.Type is DeviceType.Laptop or DeviceType.Desktop;
-        ShowAccessCard = vncClient?.CanView ?? false;
+        ShowAccessCard = desktopClient?.CanView ?? false;
         // Control is offered only when the device advertises the mousepad request capability, and
         // never while it is unreachable.
         ShowControlCard = IsReachable && Device.DeviceInfo.IncomingCapabilities?.Contains("kdeconnect.mousepad.request") == true;
@@ -263,7 +263,7 @@ public sealed class DeviceItem : INotifyPropertyChanged
     // ---- plugin-backed actions ----
 
     // One source of truth for the toggle rows — id, title, icon key, secondary label.
-    static readonly (string, string, string, string)[] ToggleRows =
+    static readonly (string Key, string Label, string IconKey, string Meta)[] ToggleRows =
     {
         ("notifications", "Notifications", "IconNotificationsActive", "mirroring"),
         ("clipboard", "Clipboard sharing", "IconContentPaste", "both ways"),
