@@ -117,14 +117,14 @@ internal sealed class CaptureKeyboardHook : IDisposable
             {
                 // Send the base letter/digit; the peer's Unicode synthesis
                 // reproduces it. Shift is reapplied from the flags.
-                uint scancode = MapVirtualKeyW(vk, MAPVK_VK_TO_CHAR) & 0xFFFF;
+                uint character = MapVirtualKeyW(vk, MAPVK_VK_TO_CHAR) & 0xFFFF;
                 // Keys with no character mapping and no special index are dropped, yet still
                 // swallowed by the return below.
-                if (scancode != 0)
+                if (character != 0)
                 {
                     // Lowercase so Shift is applied once on the peer from the flag, not baked into
                     // the character.
-                    string ch = char.ToLowerInvariant((char)scancode).ToString();
+                    string ch = char.ToLowerInvariant((char)character).ToString();
                     _forward(ch, null, ctrl, alt, shift, win);
                 }
             }
