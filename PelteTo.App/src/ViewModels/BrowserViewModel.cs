@@ -262,7 +262,7 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
         CrumbItems.Clear();
         var crumbs = BrowserLogic.Crumbs(_session.RootPath, CurrentPath).ToList();
         for (int i = 0; i < crumbs.Count; i++)
-            CrumbItems.Add(new Crumb(i == 0 ? "Root" : crumbs[i].Item1, crumbs[i].Item2, i == crumbs.Count - 1));
+            CrumbItems.Add(new Crumb(i == 0 ? "Root" : crumbs[i].Title, crumbs[i].Path, i == crumbs.Count - 1));
 
         RaiseAll();
     }
