@@ -85,8 +85,7 @@ public sealed class WebcamWindow : Window, IWebcamPreview
         _outputs = MicRenderer.OutputDevices().ToList();
         foreach (var d in _outputs)
         {
-            var shown = d.Name;
-            _outputPicker.Items.Add(shown);
+            _outputPicker.Items.Add(d.Name);
         }
         var cable = MicRenderer.AutoSelectCableInput();
         var sel = _outputs.FindIndex(d => d.Index == cable);
