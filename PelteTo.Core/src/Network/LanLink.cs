@@ -38,7 +38,7 @@ public sealed class LanLink
     public string? PeerAddress => (_channel?.Socket.RemoteEndPoint as IPEndPoint)?.Address.ToString();
 
     /// <summary>Whether the socket is still alive; false means a reconnect is warranted.</summary>
-    public bool IsHealthy => _channel is { Socket: { Connected: true } s } && s.Connected;
+    public bool IsHealthy => _channel is { Socket.Connected: true };
 
     public LanLink(DeviceInfo deviceInfo, LanLinkProvider provider, ISecureChannelFactory channelFactory, SecureChannel channel)
     {
