@@ -50,7 +50,7 @@ public sealed class AnnexBParser
         _dataLength += length;
         // Rescanning from the current NAL start lets a start code split across two feeds still be
         // found.
-        int i = _nalStart >= 0 ? Math.Max(_nalStart, 0) : 0;
+        int i = Math.Max(_nalStart, 0);
         while (i + 3 <= _dataLength)
         {
             bool sc3 = _data[i] == 0 && _data[i + 1] == 0 && _data[i + 2] == 1;

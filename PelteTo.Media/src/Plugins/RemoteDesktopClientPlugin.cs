@@ -404,12 +404,12 @@ public sealed class RemoteDesktopClientPlugin : DevicePlugin
         switch (pref)
         {
             case "native":
-                // Any pref that is neither preset nor WIDTHxHEIGHT, such as "abc", becomes
-                // 1920×1080.
                 return (8192, 4320); // A ceiling above any real monitor; fit-to-screen clamps it.
             case "80":
                 return (4096, 1728);
         }
+        // Any pref that is neither preset nor WIDTHxHEIGHT, such as "abc", becomes
+        // 1920×1080.
         var parts = pref.Split('x');
         int width = parts.Length > 0 && int.TryParse(parts[0], out var w) ? w : 1920;
         int height = parts.Length > 1 && int.TryParse(parts[1], out var h) ? h : 1080;
