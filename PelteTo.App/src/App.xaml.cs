@@ -121,7 +121,7 @@ public partial class App : Application
         // Installed before any device code starts, so core callbacks can reach the dispatcher from
         // the first connection onward.
         PelteTo.Core.UiThread.Install(a => Dispatcher.BeginInvoke(a));
-        Log.I("Main", $"PelteTo starting (v{BuildInfo.Version}, build {"44e4f1e"}, .NET {Environment.Version})");
+        Log.I("Main", $"PelteTo starting (v{BuildInfo.Version}, build {BuildInfo.Sha}, .NET {Environment.Version})");
         ActivityLog.Record("PelteTo started");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Log.I("Main", "Process exiting");
 
@@ -211,7 +211,7 @@ public partial class App : Application
 
         if (_afterUpdate)
         {
-            Log.I("Main", $"Back after an unattended update (v{BuildInfo.Version}, {"44e4f1e"})");
+            Log.I("Main", $"Back after an unattended update (v{BuildInfo.Version}, {BuildInfo.Sha})");
             _tray?.Notify("PelteTo", $"Updated to version {BuildInfo.Version}.", TraySeverity.Info);
         }
     }

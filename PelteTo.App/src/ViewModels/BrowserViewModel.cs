@@ -216,8 +216,8 @@ public sealed class BrowserViewModel : INotifyPropertyChanged
         Rebuild();
     }
 
-    /// <summary>Direct sort control for the actual Size column filter buttons. Repeated
-    /// filter clicks are idempotent instead of toggling Ascending/Descending each time.</summary>
+    /// <summary>Direct sort control for the "Sort by" menu items. Choosing the same key again
+    /// keeps the order instead of toggling Ascending/Descending.</summary>
     public void SetSortKey(BrowserSortKey key)
     {
         SortKey = key;

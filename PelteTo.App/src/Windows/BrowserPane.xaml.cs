@@ -29,7 +29,7 @@ public partial class BrowserPane : UserControl
         model.Closed += () => Dispatcher.BeginInvoke(NotifyClosed);
     }
 
-    // The user tapped the other role elsewhere, took connect or disconnect, or closed the window.
+    // The control center leaves the browser.
     public void Shutdown()
     {
         // Once the window has been notified, the model is not asked to close a second time.

@@ -104,8 +104,8 @@ internal sealed class CaptureKeyboardHook : IDisposable
 
         // AltGr arrives as Ctrl + right Alt; leave character composition to Windows.
         bool altGr = ctrl && Held(0xA5);
-        // Key-ups of grabbed chords are also swallowed below only if they still match here; plain
-        // keys without Ctrl/Alt/Win, and AltGr, reach the window.
+        // Key-downs of grabbed chords are forwarded and swallowed below; their key-ups, plain keys
+        // without Ctrl/Alt/Win, and AltGr reach the window.
         if (down && (win || ((ctrl || alt) && !altGr)))
         {
             int? special = SpecialKeyForVk(vk);
